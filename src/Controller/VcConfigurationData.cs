@@ -1177,33 +1177,33 @@ public class VcConfigurationData
       return item;
    }
 
-   public ABB.Robotics.Math.Matrix4 GetArmPosition(string mechUnitName, int jointIndex)
+   public DRAVEVIO.Robotics.Math.Matrix4 GetArmPosition(string mechUnitName, int jointIndex)
    {
       CfgMechUnit m = MechUnits[mechUnitName];
       CfgRobot r = Robots[m.RobotName];
       CfgJoint j = Joints[r.Joints[jointIndex]];
       CfgArm a = Arms[j.Arm];
 
-      ABB.Robotics.Math.Vector3 pos;
-      ABB.Robotics.Math.Quaternion q;
+      DRAVEVIO.Robotics.Math.Vector3 pos;
+      DRAVEVIO.Robotics.Math.Quaternion q;
 
       // A GEN_KIN robot with the nominal error model takes the arm pose from the robot base frame.
       // All others use the ARM_TYPE rotation axis pose, which is identity if no ARM_TYPE matched.
       if ((r.RobotTypeType == "GEN_KIN") && (r.ErrorModel == RobotErrorModel.Nominal))
       {
-         pos = new ABB.Robotics.Math.Vector3(r.BaseFramePos);
-         q = new ABB.Robotics.Math.Quaternion(r.BaseFrameQuat[0], r.BaseFrameQuat[1], r.BaseFrameQuat[2], r.BaseFrameQuat[3]);
+         pos = new DRAVEVIO.Robotics.Math.Vector3(r.BaseFramePos);
+         q = new DRAVEVIO.Robotics.Math.Quaternion(r.BaseFrameQuat[0], r.BaseFrameQuat[1], r.BaseFrameQuat[2], r.BaseFrameQuat[3]);
       }
       else
       {
-         pos = new ABB.Robotics.Math.Vector3(a.ArmPos);
-         q = new ABB.Robotics.Math.Quaternion(a.ArmQuat[0], a.ArmQuat[1], a.ArmQuat[2], a.ArmQuat[3]);
+         pos = new DRAVEVIO.Robotics.Math.Vector3(a.ArmPos);
+         q = new DRAVEVIO.Robotics.Math.Quaternion(a.ArmQuat[0], a.ArmQuat[1], a.ArmQuat[2], a.ArmQuat[3]);
       }
 
-      return new ABB.Robotics.Math.Matrix4(pos, q);
+      return new DRAVEVIO.Robotics.Math.Matrix4(pos, q);
    }
 
-   public ABB.Robotics.Math.Vector3 GetMechUnitPosition(string mechUnitName)
+   public DRAVEVIO.Robotics.Math.Vector3 GetMechUnitPosition(string mechUnitName)
    {
       string robotSingleName = GetRobotSingleName(mechUnitName);
       if (string.IsNullOrEmpty(robotSingleName))
@@ -1214,19 +1214,19 @@ public class VcConfigurationData
       CfgRobot robot;
       if (Robots.TryGetValue(robotSingleName, out robot))
       {
-         return new ABB.Robotics.Math.Vector3(robot.BaseFramePos);
+         return new DRAVEVIO.Robotics.Math.Vector3(robot.BaseFramePos);
       }
 
       CfgSingle single;
       if (Singles.TryGetValue(robotSingleName, out single))
       {
-         return new ABB.Robotics.Math.Vector3(single.BaseFramePos);
+         return new DRAVEVIO.Robotics.Math.Vector3(single.BaseFramePos);
       }
 
       throw new ArgumentException();
    }
 
-   public ABB.Robotics.Math.Quaternion GetMechUnitOrientation(string mechUnitName)
+   public DRAVEVIO.Robotics.Math.Quaternion GetMechUnitOrientation(string mechUnitName)
    {
       string robotSingleName = GetRobotSingleName(mechUnitName);
       if (string.IsNullOrEmpty(robotSingleName))
@@ -1237,13 +1237,13 @@ public class VcConfigurationData
       CfgRobot robot;
       if (Robots.TryGetValue(robotSingleName, out robot))
       {
-         return new ABB.Robotics.Math.Quaternion(robot.BaseFrameQuat[0], robot.BaseFrameQuat[1], robot.BaseFrameQuat[2], robot.BaseFrameQuat[3]);
+         return new DRAVEVIO.Robotics.Math.Quaternion(robot.BaseFrameQuat[0], robot.BaseFrameQuat[1], robot.BaseFrameQuat[2], robot.BaseFrameQuat[3]);
       }
 
       CfgSingle single;
       if (Singles.TryGetValue(robotSingleName, out single))
       {
-         return new ABB.Robotics.Math.Quaternion(single.BaseFrameQuat[0], single.BaseFrameQuat[1], single.BaseFrameQuat[2], single.BaseFrameQuat[3]);
+         return new DRAVEVIO.Robotics.Math.Quaternion(single.BaseFrameQuat[0], single.BaseFrameQuat[1], single.BaseFrameQuat[2], single.BaseFrameQuat[3]);
       }
 
       throw new ArgumentException();

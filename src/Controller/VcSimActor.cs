@@ -1,5 +1,5 @@
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Stations;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Stations;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.Systems;
@@ -246,7 +246,7 @@ namespace RobotStudio.Services.Controller
             }
             catch (Exception e)
             {
-                ABB.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogException(e);
+                DRAVEVIO.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogException(e);
                 return;
             }
 

@@ -94,6 +94,11 @@ namespace RobotStudio.Services.RobApi
 
     public class RobControllerConnection
     {
+        /// <summary>
+        /// The controller this connection talks to.
+        /// </summary>
+        internal VirtualController Controller { get; private set; }
+
         public static Task<RobControllerConnection> Connect(string systemId) { throw new NotImplementedException(); }
         public bool IsConnected { get; set; }
         public bool DisableUas { get; set; }
@@ -121,12 +126,6 @@ namespace RobotStudio.Services.RobApi
         public IDisposable BlockRestart() { throw new NotImplementedException(); }
         public Task<string> GetControllerInfoXml(RobControllerInfoType type) { throw new NotImplementedException(); }
         public Task TryUnsubscribe(uint[] subscriptionIds) { throw new NotImplementedException(); }
-    }
-
-    public enum RobControllerExecutionState
-    {
-        Running,
-        Stopped
     }
 
     public class RobControllerInfo
@@ -167,29 +166,9 @@ namespace RobotStudio.Services.RobApi
         Virtual
     }
 
-    public class RobDataService
-    {
-        public Task<string> TryGetValue(string url) { throw new NotImplementedException(); }
-    }
-
     public enum RobEnablingDeviceState
     {
         On
-    }
-
-    public enum RobExecutionMode
-    {
-        Continue
-    }
-
-    public struct RobExtJoint
-    {
-        public float eax_a;
-        public float eax_b;
-        public float eax_c;
-        public float eax_d;
-        public float eax_e;
-        public float eax_f;
     }
 
     public class RobIO
@@ -271,12 +250,6 @@ namespace RobotStudio.Services.RobApi
         public const BuiltInDataRecorderMotionSignal TCPOrient = (BuiltInDataRecorderMotionSignal)1007;
     }
 
-    public struct RobJointTarget
-    {
-        public RobRobJoint robax;
-        public RobExtJoint extax;
-    }
-
     public class RobMastership
     {
         public RobMastershipPolicy Policy { get; set; }
@@ -342,53 +315,10 @@ namespace RobotStudio.Services.RobApi
         public string Name { get; set; }
     }
 
-    public class RobPos
-    {
-        public RobPos(int line, int column) { }
-        public int Line { get; set; }
-    }
-
-    public class RobPosExt
-    {
-        public RobPosExt(RobPos start, RobPos end) { }
-    }
-
-    public class RobRapid
-    {
-        public static bool IsObjectProgramModule(RobObjectInfo info) { throw new NotImplementedException(); }
-        public Task<RobSymbol[]> SearchSymbols(RobSymbolSearchProperties properties) { throw new NotImplementedException(); }
-        public Task DeleteModule(string taskName, string moduleName) { throw new NotImplementedException(); }
-        public Task<uint> SubscribeOnControllerExecutionState(Action<RobControllerConnection, RobControllerExecutionState> handler) { throw new NotImplementedException(); }
-        public Task<RobControllerExecutionState> GetControllerExecutionState() { throw new NotImplementedException(); }
-        public Task<RobSymbol> GetRoutine(string taskName, string moduleName, RobPos position) { throw new NotImplementedException(); }
-        public Task<string> GetTextRange(string taskName, string moduleName, RobPosExt range) { throw new NotImplementedException(); }
-        public Task<RobTaskPanelItem[]> GetTaskPanel() { throw new NotImplementedException(); }
-        public Task SetTaskSelectionState(string taskName, RobTaskSelectionState state) { throw new NotImplementedException(); }
-        public Task AbortExecutionLevel(string taskName) { throw new NotImplementedException(); }
-        public Task SetProgramPointerToRoutine(string taskName, string routine) { throw new NotImplementedException(); }
-        public Task StartExecution(RobRegainMode regainMode, RobExecutionMode executionMode, int cycle, bool stepIn, bool stopAtBreakpoint, bool enableStartupTraps) { throw new NotImplementedException(); }
-        public Task StopExecution(RobStopMode stopMode, bool flag) { throw new NotImplementedException(); }
-    }
-
-    public enum RobRegainMode
-    {
-        Continue
-    }
-
     public enum RobRestartMode
     {
         Restart,
         ColdStart
-    }
-
-    public struct RobRobJoint
-    {
-        public float rax_1;
-        public float rax_2;
-        public float rax_3;
-        public float rax_4;
-        public float rax_5;
-        public float rax_6;
     }
 
     public class RobServices
@@ -396,87 +326,11 @@ namespace RobotStudio.Services.RobApi
         public Task Restart(RobRestartMode mode) { throw new NotImplementedException(); }
     }
 
-    public enum RobStopMode
-    {
-        Cycle
-    }
-
-    public class RobSymbol
-    {
-        public string Url { get; set; }
-    }
-
-    public class RobSymbolDataDeclaration : RobSymbol
-    {
-        public string Name { get; set; }
-        public int[] Dimensions { get; set; }
-        public bool Local { get; set; }
-    }
-
-    public enum RobSymbolSearchMethod
-    {
-        ExactMatch
-    }
-
-    public class RobSymbolSearchProperties
-    {
-        public bool Recursive { get; set; }
-        public string BlockUrl { get; set; }
-        public RobSymbolType SymbolTypes { get; set; }
-        public bool Builtin { get; set; }
-        public bool Installed { get; set; }
-        public string RegEx { get; set; }
-        public string DataType { get; set; }
-        public RobSymbolSearchMethod SearchMethod { get; set; }
-    }
-
-    public enum RobSymbolType
-    {
-        DataType,
-        PersistantVariable,
-        VariableDeclaration,
-        Any
-    }
-
-    public struct RobTarget
-    {
-        public RobTypePose pose;
-        public int cf1, cf4, cf6, cfx;
-        public RobExtJoint extax;
-    }
-
-    public class RobTaskPanelItem
-    {
-        public string Name { get; set; }
-        public RobTaskSelectionState State { get; set; }
-    }
-
-    public enum RobTaskSelectionState
-    {
-        Deselected,
-        Selected
-    }
-
-    public struct RobTypePose
-    {
-        public float x, y, z;
-        public float q1, q2, q3, q4;
-    }
-
     public static class RobVcFactory
     {
         public static void InitializeLogging(string systemPath, VcLogOptions logOptions) { throw new NotImplementedException(); }
         public static Task<RobVcStartInfo> StartVC(string systemPath, VCStartType startType, VcLogOptions logOptions = default) { throw new NotImplementedException(); }
         public static Task StopVC(string systemId, bool flag) { throw new NotImplementedException(); }
-    }
-
-    public class RobVcKinematics
-    {
-        public Task<RobJointTarget?> GetCalculatedJointsFromCartesian(string mechUnitName, RobTarget target, RobJointTarget reference, RobTypePose tool, bool fixedObject, bool log) { throw new NotImplementedException(); }
-        public Task<RobJointTarget?> GetCalculatedJointsFromPose(string mechUnitName, RobTarget target, RobJointTarget reference, RobTypePose tool, bool fixedObject, bool log) { throw new NotImplementedException(); }
-        public Task<RobTarget?> GetCalculatedPositionFromJoints(string mechUnitName, RobJointTarget joints, RobTypePose tool, bool fixedObject, bool silentLog) { throw new NotImplementedException(); }
-        public Task<RobJointTarget[]> GetAllJointSolutions(string mechUnitName, RobTarget target, RobTypePose tool, bool flag) { throw new NotImplementedException(); }
-        public Task SetMechUnitPosition(string mechUnitName, RobJointTarget joints) { throw new NotImplementedException(); }
     }
 
     public class RobVcPanel
@@ -518,5 +372,21 @@ namespace RobotStudio.Services.RobApi
     {
         File,
         Console
+    }
+
+    public partial class RobRapid
+    {
+        /// <summary>
+        /// The connection this service belongs to.
+        /// </summary>
+        internal RobControllerConnection Connection { get; set; }
+    }
+
+    public partial class RobVcKinematics
+    {
+        /// <summary>
+        /// The connection this service belongs to.
+        /// </summary>
+        internal RobControllerConnection Connection { get; set; }
     }
 }

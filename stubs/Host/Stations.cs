@@ -1,4 +1,4 @@
-// Stand-in for the host program's station model (DRAVEVIO.Robotics.RobotStudio.Stations): station, controllers, mechanical units, mechanisms, simulation and conveyors.
+// Stand-in for the host program's station model (DRAVEVIO.Robotics.RobotStudio.Stations): station, controllers, tasks, mechanical units and mechanisms.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,136 +16,10 @@ using RobotStudio.Services.Rapid;
 
 namespace DRAVEVIO.Robotics.RobotStudio.Stations
 {
-    public class BuiltInControllerSourceSignals
-    {
-        public static string MotionSignalTag { get; set; }
-        public static string IOSignalTag { get; set; }
-        public static string JointSignalTag { get; set; }
-        public static string EventLogSignalTag { get; set; }
-        public static string DerivedSignalTag { get; set; }
-        public string GetJointIdByMechanicalUnit(string systemId, string mechUnitName, int jointNumber) { throw new NotImplementedException(); }
-        public string GetMotionId(string systemId, string mechUnitName, BuiltInDataRecorderMotionSignal signal) { throw new NotImplementedException(); }
-        public string GetIOSignalId(string systemId, string signalName) { throw new NotImplementedException(); }
-        public string GetEventLogId(string systemId, int categoryId) { throw new NotImplementedException(); }
-        public bool IsIOSignal(DataRecorderSignal signal) { throw new NotImplementedException(); }
-        public string GetIOSignalName(DataRecorderSignal signal) { throw new NotImplementedException(); }
-        public bool IsMotionSignal(DataRecorderSignal signal) { throw new NotImplementedException(); }
-        public BuiltInDataRecorderMotionSignal GetMotionSignalType(DataRecorderSignal signal) { throw new NotImplementedException(); }
-    }
-
-    public enum BuiltInDataRecorderMotionSignal
-    {
-        model_inverse_near_axis_limit = 1,
-        model_inverse_near_singularity = 2,
-        segment_acc_max = 3,
-        segment_acc = 4,
-        target_counter = 5,
-        joint_total_motor_power = 6,
-        joint_moc_power = 7,
-        target_tool_name_changed = 8,
-        target_wobj_name_changed = 9,
-        finepoint_changed = 10,
-        tcp_speed = 11,
-        tcp_rotation_speed = 12,
-        tcp_wobj_coor_x = 13,
-        tcp_wobj_coor_y = 14,
-        tcp_wobj_coor_z = 15,
-        tcp_wobj_coor_q1 = 16,
-        tcp_wobj_coor_q2 = 17,
-        tcp_wobj_coor_q3 = 18,
-        tcp_wobj_coor_q4 = 19,
-        tcp_wobj_coor_cf1 = 20,
-        tcp_wobj_coor_cf4 = 21,
-        tcp_wobj_coor_cf6 = 22,
-        tcp_wobj_coor_cfx = 23
-    }
-
-    public class BuiltInDataRecorderSignals
-    {
-        public BuiltInControllerSourceSignals ControllerSignals { get; set; }
-    }
-
     public enum ControllerMappingState
     {
         NotMapped,
         Mapped
-    }
-
-    public class ControllerSimulationConfiguration
-    {
-        public bool AutoStartProgram { get; set; }
-        public bool AutoStopSimulation { get; set; }
-        public int RunMode { get; set; }
-        public TaskSimulationConfigurationCollection TaskConfigurations { get; set; }
-    }
-
-    public class ControllerSimulationConfigurationCollection
-    {
-        public ControllerSimulationConfiguration this[RsIrc5Controller controller] { get { throw new NotImplementedException(); } }
-    }
-
-    public class Conveyor : ProjectObject
-    {
-        public ConveyorLayout Layout { get; set; }
-        public double TargetVelocity { get; set; }
-        public double Acceleration { get; set; }
-        public double GetTravelDistance(Vector3 position) { throw new NotImplementedException(); }
-    }
-
-    public class ConveyorConnection : ProjectObject
-    {
-        public string Name { get; set; }
-        public string MechanicalUnitName { get; set; }
-        public RsIrc5Controller Irc5Controller { get; set; }
-        public Transform Transform { get; set; }
-        public uint CountsPerMeter { get; set; }
-        public double QueueTrackingDistance { get; set; }
-        public double StartWindowWidth { get; set; }
-        public double SyncSeparation { get; set; }
-        public string SensorName { get; set; }
-        public string DeviceName { get; set; }
-        public double MaximumDistance { get; set; }
-        public double MinimumDistance { get; set; }
-        public double TravelOffset { get; set; }
-        public Dictionary<ConveyorSignal, string> SignalNames { get; set; }
-    }
-
-    public class ConveyorLayout
-    {
-        public IEnumerable<ConveyorConnection> ConveyorConnections { get; set; }
-        public double Velocity { get; set; }
-    }
-
-    public enum ConveyorSignal
-    {
-        FromEncoder16Bits1,
-        FromEncoder16Bits2,
-        ToEncoder16Bits1,
-        ToEncoder16Bits2,
-        ToEncoderStrobe,
-        IsConnected,
-        DropWorkObjSignal,
-        NewObjStrobe,
-        NullSpeed,
-        ObjectLost,
-        Position,
-        RemoveOnePObj,
-        RemoveAllPObj,
-        WorkObjSignal,
-        Velocity,
-        ObjectsInQueue,
-        DirectionOfTravel,
-        PosInJobQueue,
-        DataReady,
-        ForceJob,
-        ExtFromEncoder,
-        ExtToEncoder
-    }
-
-    public class DataRecorderSourceCollection
-    {
-        public void Add(DataRecorderSourceBase source) { throw new NotImplementedException(); }
-        public DataRecorderSourceBase this[string sourceId] { get { throw new NotImplementedException(); } }
     }
 
     public struct Flange
@@ -190,19 +64,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
         public RsTask GetDummyTaskFromMechanism(Mechanism mechanism) { throw new NotImplementedException(); }
         public void RemoveMechanismFromDummyTaskMap(Mechanism mechanism) { throw new NotImplementedException(); }
         public void RemoveMechUnitTaskMapping(RsMechanicalUnit mechUnit) { throw new NotImplementedException(); }
-    }
-
-    public interface ISimulationActor
-    {
-        int Priority { get; }
-        void QuerySimStep(double prevSimTime, ref double suggestedStep, ref double minStep);
-        Task BeginSetSimTime(double simTime, double prevSimTime);
-        Task EndSetSimTime(double simTime);
-        void Initialize(ProjectObject simulatedObject);
-        Task<bool> BeforeStart();
-        Task Start();
-        Task Stop();
-        SimulationActorState GetSimulationActorState();
     }
 
     public class JointSolution
@@ -345,33 +206,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
 
     }
 
-    public enum SimulationActorState
-    {
-        Stopped,
-        Running
-    }
-
-    public class SimulationConfiguration : ProjectObject
-    {
-        public ControllerSimulationConfigurationCollection ControllerConfigurations { get; set; }
-        public VirtualTimeMode VirtualTimeMode { get; set; }
-        public ICollection<ProjectObject> SimulatedObjects { get; set; }
-    }
-
-    public class SimulationDataRecorder
-    {
-        public DataRecorderSourceCollection Sources { get; set; }
-    }
-
-    public static class Simulator
-    {
-        public static SimulationDataRecorder DataRecorder { get; set; }
-        public static SimulationConfiguration ActiveConfiguration { get; set; }
-        public static double Resolution { get; set; }
-        public static bool FullSpeed { get; set; }
-        public static double SimulationSpeed { get; set; }
-    }
-
     public class Station : Project
     {
         public static Station ActiveStation { get; set; }
@@ -395,25 +229,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
         Error
     }
 
-    public class TaskSimulationConfiguration
-    {
-        public bool Active { get; set; }
-        public string EntryPoint { get; set; }
-    }
-
-    public class TaskSimulationConfigurationCollection
-    {
-        public TaskSimulationConfiguration this[RsTask task] { get { throw new NotImplementedException(); } }
-    }
-
     public class Transform
     {
         public Matrix4 Matrix { get; set; }
         public Matrix4 GlobalMatrix { get; set; }
-    }
-
-    public enum VirtualTimeMode
-    {
-        FreeRun
     }
 }

@@ -75,6 +75,7 @@ namespace RobotStudio.Services.RobApi
 
     public class RobDataService
     {
+        internal RobControllerConnection Connection { get; set; }
         public Task<string> TryGetValue(string url) { throw new NotImplementedException(); }
     }
 }

@@ -1,62 +1,25 @@
-// Stand-in for the robot controller's connection API (RobotStudio.Services.RobApi): a plain in-process virtual controller.
+// Stand-in for the robot controller's connection API (RobotStudio.Services.RobApi): a plain
+// in-process virtual controller (VirtualController.cs) behind connections and their services.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Controllers;
 using RobotStudio.API.Internal;
-using RobotStudio.Services.RobApi;
 using RobotStudio.Services.RobApi.Retained;
-using RobotStudio.Services.Rapid;
 
 namespace RobotStudio.Services.RobApi
 {
-    public class InfoStreamHelper
-    {
-        public uint ProcessTime { get; set; }
-        public event Action EndOfSlice;
-        public Task Initialize() { throw new NotImplementedException(); }
-        public void StartProcessTimer() { throw new NotImplementedException(); }
-        public void StopProcessTimer() { throw new NotImplementedException(); }
-        public IEnumerable<InfoStreamMocEvent> GetMocEvents() { throw new NotImplementedException(); }
-        public IEnumerable<InfoStreamIOEvent> GetIOEvents() { throw new NotImplementedException(); }
-        public Task<Tuple<string, int>[]> SubscribeIOSignals(string subscriberId, IEnumerable<string> signalNames) { throw new NotImplementedException(); }
-        public Task<Tuple<RobInfoStreamMocSignal, int>[]> SubscribeMocSignals(string subscriberId, IEnumerable<RobInfoStreamMocSignal> signals) { throw new NotImplementedException(); }
-    }
-
-    public class InfoStreamIOEvent
-    {
-        public string Signal { get; set; }
-        public object Value { get; set; }
-        public uint? ProcessTime { get; set; }
-    }
-
-    public class InfoStreamMocEvent
-    {
-        public RobInfoStreamMocSignal Signal { get; set; }
-        public uint? ProcessTime { get; set; }
-        public string Data { get; set; }
-    }
-
     public enum RobAcknowledgeType
     {
         ErrorsAndTaskStates,
         ActionDlg
     }
 
-    public class RobApiException : Exception
-    {
-        public RobApiException(RobApiResult result, string context) { }
-        public RobApiHResult RobHResult { get; set; }
-    }
-
     public enum RobApiHResult
     {
+        OK,
+        Failed,
         CommunicationError,
         DATA_RAPID_SYM_NOT_FOUND,
         DATA_RAPID_NOT_ERROR_FREE,
@@ -65,9 +28,31 @@ namespace RobotStudio.Services.RobApi
         NETW_IDENTIFIER_RESOURCE_NOT_RESERVED
     }
 
+    /// <summary>
+    /// The result of a controller call: a negative status is a failure.
+    /// </summary>
     public class RobApiResult
     {
-        public int Status { get; set; }
+        public RobApiResult(int status, RobApiHResult hresult = RobApiHResult.OK)
+        {
+            Status = status;
+            HResult = status < 0 && hresult == RobApiHResult.OK ? RobApiHResult.Failed : hresult;
+        }
+
+        public int Status { get; private set; }
+
+        public RobApiHResult HResult { get; private set; }
+    }
+
+    public class RobApiException : Exception
+    {
+        public RobApiException(RobApiResult result, string context)
+            : base(context + " failed (" + result.HResult + ")")
+        {
+            RobHResult = result.HResult;
+        }
+
+        public RobApiHResult RobHResult { get; private set; }
     }
 
     public enum RobBaseFrameType
@@ -81,60 +66,6 @@ namespace RobotStudio.Services.RobApi
         AttachedWithCalib
     }
 
-    public class RobConfiguration
-    {
-        public Task<string> GetAttributeValue(string domain, string type, string instance, string attribute) { throw new NotImplementedException(); }
-        public Task<T> GetAttributeValue<T>(string domain, string type, string instance, string attribute) { throw new NotImplementedException(); }
-        public Task<string> TryGetAttributeValue(string domain, string type, string instance, string attribute) { throw new NotImplementedException(); }
-        public Task<T> TryGetAttributeValue<T>(string domain, string type, string instance, string attribute, T defaultValue) { throw new NotImplementedException(); }
-        public Task SetAttributeValue(string domain, string type, string instance, string attribute, string value) { throw new NotImplementedException(); }
-        public Task<RobApiResult> TrySetAttributeValue(string domain, string type, string instance, string attribute, string value) { throw new NotImplementedException(); }
-        public Task<RobApiResult> TrySetAttributeValue(string domain, string type, string instanceId, string attribute, int index, string value) { throw new NotImplementedException(); }
-    }
-
-    public class RobControllerConnection
-    {
-        /// <summary>
-        /// The controller this connection talks to.
-        /// </summary>
-        internal VirtualController Controller { get; private set; }
-
-        public static Task<RobControllerConnection> Connect(string systemId) { throw new NotImplementedException(); }
-        public bool IsConnected { get; set; }
-        public bool DisableUas { get; set; }
-        public RobMastership Mastership { get; set; }
-        public RobControllerInfo ControllerInfo { get; set; }
-        public RobMotion Motion { get; set; }
-        public RobConfiguration Configuration { get; set; }
-        public RobIO IO { get; set; }
-        public RobRapid Rapid { get; set; }
-        public RobDataService RobData { get; set; }
-        public RobVcKinematics VcKinematics { get; set; }
-        public RobVcPanel VcPanel { get; set; }
-        public RobVirtualTime VirtualTime { get; set; }
-        public RobInfoStream InfoStream { get; set; }
-        public event EventHandler ConnectionStateChanged;
-        public RobRetainedController GetRetained() { throw new NotImplementedException(); }
-        public RobServices GetRobServices() { throw new NotImplementedException(); }
-        public bool CheckVersion(int major, int minor, int build = 0) { throw new NotImplementedException(); }
-        public Task<RobObjectInfo[]> TryGetChildren(string url) { throw new NotImplementedException(); }
-        public Task<RobObjectInfo[]> GetChildren(string url) { throw new NotImplementedException(); }
-        public Task<RobControllerOperatingMode> GetOperatingMode() { throw new NotImplementedException(); }
-        public Task<RobControllerState> GetControllerState() { throw new NotImplementedException(); }
-        public Task Acknowledge(RobAcknowledgeType type) { throw new NotImplementedException(); }
-        public Task Login(RobCredentials credentials) { throw new NotImplementedException(); }
-        public IDisposable BlockRestart() { throw new NotImplementedException(); }
-        public Task<string> GetControllerInfoXml(RobControllerInfoType type) { throw new NotImplementedException(); }
-        public Task TryUnsubscribe(uint[] subscriptionIds) { throw new NotImplementedException(); }
-    }
-
-    public class RobControllerInfo
-    {
-        public string SystemId { get; set; }
-        public Version RobotWareVersion { get; set; }
-        public string VCSystemPath { get; set; }
-    }
-
     public enum RobControllerInfoType
     {
         ControllerOptions
@@ -143,6 +74,7 @@ namespace RobotStudio.Services.RobApi
     public enum RobControllerOperatingMode
     {
         Auto,
+        ManualReducedSpeed,
         ManualFullSpeed
     }
 
@@ -155,11 +87,6 @@ namespace RobotStudio.Services.RobApi
         SystemFailure
     }
 
-    public class RobCredentials
-    {
-        public static RobCredentials DefaultLocal { get; set; }
-    }
-
     public enum RobCtrlType
     {
         RC,
@@ -168,40 +95,15 @@ namespace RobotStudio.Services.RobApi
 
     public enum RobEnablingDeviceState
     {
+        Off,
         On
-    }
-
-    public class RobIO
-    {
-        public Task<RobApiResult> TryWriteIOSignal(string signal, RobIOSignalWriteMode mode, RobIOSignalValue value, RobIOSignalWriteArguments args, bool physical) { throw new NotImplementedException(); }
-        public Task<RobIOSignalProperties> GetIOSignalProperties(string signal) { throw new NotImplementedException(); }
-    }
-
-    public class RobIOLogicalValue
-    {
-        public bool IsDigital { get; set; }
-        public uint DigitalValue { get; set; }
-        public float AnalogValue { get; set; }
-    }
-
-    public class RobIOSignalProperties
-    {
-        public RobIOLogicalValue LogicalValue { get; set; }
     }
 
     public enum RobIOSignalType
     {
         Digital,
+        Analog,
         Group
-    }
-
-    public class RobIOSignalValue
-    {
-        public ulong Time { get; set; }
-        public RobIOSignalValueQuality Quality { get; set; }
-        public bool IsDigital { get; set; }
-        public uint DigitalValue { get; set; }
-        public float AnalogValue { get; set; }
     }
 
     public enum RobIOSignalValueQuality
@@ -209,55 +111,9 @@ namespace RobotStudio.Services.RobApi
         OK
     }
 
-    public class RobIOSignalWriteArguments
-    {
-
-    }
-
     public enum RobIOSignalWriteMode
     {
         SetNow
-    }
-
-    public class RobInfoStream
-    {
-
-    }
-
-    public static class RobInfoStreamExtensions
-    {
-        public static InfoStreamHelper GetInfoStreamHelper(this RobInfoStream infoStream) { throw new NotImplementedException(); }
-    }
-
-    public class RobInfoStreamMocSignal
-    {
-        public RobInfoStreamMocSignal(string mechUnit, BuiltInDataRecorderMotionSignal type, int axis, int interval = 1) { }
-        public string MechUnit { get; set; }
-        public BuiltInDataRecorderMotionSignal Type { get; set; }
-        public int Axis { get; set; }
-        public override bool Equals(object obj) { throw new NotImplementedException(); }
-        public override int GetHashCode() { throw new NotImplementedException(); }
-    }
-
-    public static class RobInfoStreamMocSignalType
-    {
-        public const BuiltInDataRecorderMotionSignal GroupPos = (BuiltInDataRecorderMotionSignal)1001;
-        public const BuiltInDataRecorderMotionSignal GroupPosDefined = (BuiltInDataRecorderMotionSignal)1002;
-        public const BuiltInDataRecorderMotionSignal RunInstructionHold = (BuiltInDataRecorderMotionSignal)1003;
-        public const BuiltInDataRecorderMotionSignal RunInstructionStep = (BuiltInDataRecorderMotionSignal)1004;
-        public const BuiltInDataRecorderMotionSignal RunInstructionCycle = (BuiltInDataRecorderMotionSignal)1005;
-        public const BuiltInDataRecorderMotionSignal TCPPos = (BuiltInDataRecorderMotionSignal)1006;
-        public const BuiltInDataRecorderMotionSignal TCPOrient = (BuiltInDataRecorderMotionSignal)1007;
-    }
-
-    public class RobMastership
-    {
-        public RobMastershipPolicy Policy { get; set; }
-        public Task Request(ApiMastershipResource resource) { throw new NotImplementedException(); }
-        public Task TryRelease(ApiMastershipResource resource) { throw new NotImplementedException(); }
-        public Task ExecuteWithResourceAsync(ApiMastershipResource resource, Func<Task> action) { throw new NotImplementedException(); }
-        public Task ExecuteWithResourceAsync(RobMastershipResource resource, Func<Task> action) { throw new NotImplementedException(); }
-        public Task<T> ExecuteWithResourceAsync<T>(RobMastershipResource resource, Func<Task<T>> action) { throw new NotImplementedException(); }
     }
 
     public enum RobMastershipPolicy
@@ -274,12 +130,15 @@ namespace RobotStudio.Services.RobApi
         All
     }
 
+    /// <summary>
+    /// A unit's activation; Activate and Deactivate are the same values as Active and Deactivated.
+    /// </summary>
     public enum RobMechUnitMode
     {
         Active,
         Deactivated,
-        Activate,
-        Deactivate
+        Activate = Active,
+        Deactivate = Deactivated
     }
 
     public enum RobMechUnitType
@@ -294,65 +153,13 @@ namespace RobotStudio.Services.RobApi
         StdIndClient
     }
 
-    public class RobMediaVersion
-    {
-        public RobMediaVersion(uint major, uint minor) { }
-        public static bool operator >=(RobMediaVersion a, RobMediaVersion b) { throw new NotImplementedException(); }
-        public static bool operator <=(RobMediaVersion a, RobMediaVersion b) { throw new NotImplementedException(); }
-    }
-
-    public class RobMotion
-    {
-        public Task SetBaseFrame(string mechUnitName, RobTypePose baseFrame) { throw new NotImplementedException(); }
-        public Task<RobMechUnitMode> GetMechUnitMode(string mechUnitName) { throw new NotImplementedException(); }
-        public Task SetMechUnitMode(string mechUnitName, RobMechUnitMode mode) { throw new NotImplementedException(); }
-        public Task<RobMechUnitType> GetMechUnitType(string mechUnitName) { throw new NotImplementedException(); }
-        public Task<RobBaseFrameType> GetBaseFrameType(string mechUnitName) { throw new NotImplementedException(); }
-    }
-
-    public class RobObjectInfo
-    {
-        public string Name { get; set; }
-    }
-
+    /// <summary>
+    /// Restart modes; the host's VirtualControllerRestartMode has the same numbers.
+    /// </summary>
     public enum RobRestartMode
     {
         Restart,
         ColdStart
-    }
-
-    public class RobServices
-    {
-        public Task Restart(RobRestartMode mode) { throw new NotImplementedException(); }
-    }
-
-    public static class RobVcFactory
-    {
-        public static void InitializeLogging(string systemPath, VcLogOptions logOptions) { throw new NotImplementedException(); }
-        public static Task<RobVcStartInfo> StartVC(string systemPath, VCStartType startType, VcLogOptions logOptions = default) { throw new NotImplementedException(); }
-        public static Task StopVC(string systemId, bool flag) { throw new NotImplementedException(); }
-    }
-
-    public class RobVcPanel
-    {
-        public Task SetOperatingMode(RobControllerOperatingMode mode) { throw new NotImplementedException(); }
-        public Task SetMotorState(bool on) { throw new NotImplementedException(); }
-        public Task SetEnablingDeviceState(RobEnablingDeviceState state) { throw new NotImplementedException(); }
-        public Task PressMotorsOn() { throw new NotImplementedException(); }
-    }
-
-    public class RobVcStartInfo
-    {
-        public string SystemId { get; set; }
-    }
-
-    public class RobVirtualTime
-    {
-        public Task<uint> GetTime() { throw new NotImplementedException(); }
-        public Task SetTimeSlice(uint slice) { throw new NotImplementedException(); }
-        public Task Run() { throw new NotImplementedException(); }
-        public Task SetVirtualTimeSpeed(uint speed) { throw new NotImplementedException(); }
-        public Task SetVirtualTimeMode(RobVirtualTimeMode mode) { throw new NotImplementedException(); }
     }
 
     public enum RobVirtualTimeMode
@@ -368,10 +175,607 @@ namespace RobotStudio.Services.RobApi
         ResetToBase
     }
 
+    [Flags]
     public enum VcLogOptions
     {
-        File,
-        Console
+        None = 0,
+        File = 1,
+        Console = 2
+    }
+
+    public class RobCredentials
+    {
+        public static RobCredentials DefaultLocal { get; } = new RobCredentials();
+    }
+
+    public class RobObjectInfo
+    {
+        public RobObjectInfo(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+    }
+
+    public class RobVcStartInfo
+    {
+        public string SystemId { get; internal set; }
+    }
+
+    /// <summary>
+    /// Starts and stops virtual controllers from their system folders.
+    /// </summary>
+    public static class RobVcFactory
+    {
+        public static void InitializeLogging(string systemPath, VcLogOptions logOptions)
+        {
+        }
+
+        public static Task<RobVcStartInfo> StartVC(string systemPath, VCStartType startType, VcLogOptions logOptions = default(VcLogOptions))
+        {
+            return Task.Run(() => new RobVcStartInfo { SystemId = VirtualController.Start(systemPath, startType == VCStartType.ResetToBase).SystemId });
+        }
+
+        public static Task StopVC(string systemId, bool flag)
+        {
+            VirtualController vc = VirtualController.Find(systemId);
+            if (vc == null)
+                return Task.FromException(new RobApiException(new RobApiResult(-1), "StopVC " + systemId));
+            vc.Stop();
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// A connection to a started virtual controller.
+    /// </summary>
+    public class RobControllerConnection
+    {
+        private bool _connected;
+        private RobRetainedController _retained;
+
+        private RobControllerConnection(VirtualController vc)
+        {
+            Controller = vc;
+            _connected = true;
+            Mastership = new RobMastership();
+            ControllerInfo = new RobControllerInfo(vc);
+            Motion = new RobMotion(vc);
+            Configuration = new RobConfiguration(vc);
+            IO = new RobIO(vc);
+            Rapid = new RobRapid { Connection = this };
+            RobData = new RobDataService { Connection = this };
+            VcKinematics = new RobVcKinematics { Connection = this };
+            VcPanel = new RobVcPanel(vc);
+            VirtualTime = new RobVirtualTime(vc);
+            InfoStream = new RobInfoStream(vc);
+            _retained = new RobRetainedController(vc);
+        }
+
+        /// <summary>
+        /// The controller this connection talks to.
+        /// </summary>
+        internal VirtualController Controller { get; private set; }
+
+        public static Task<RobControllerConnection> Connect(string systemId)
+        {
+            VirtualController vc = VirtualController.Find(systemId);
+            if (vc == null)
+                return Task.FromException<RobControllerConnection>(new RobApiException(new RobApiResult(-1, RobApiHResult.CommunicationError), "Connect " + systemId));
+            RobControllerConnection conn = new RobControllerConnection(vc);
+            vc.AddConnection(conn);
+            return Task.FromResult(conn);
+        }
+
+        public bool IsConnected
+        {
+            get { return _connected; }
+        }
+
+        /// <summary>
+        /// Drops or restores the connection and raises ConnectionStateChanged.
+        /// </summary>
+        internal void SetConnected(bool connected)
+        {
+            _connected = connected;
+            ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public bool DisableUas { get; set; }
+        public RobMastership Mastership { get; private set; }
+        public RobControllerInfo ControllerInfo { get; private set; }
+        public RobMotion Motion { get; private set; }
+        public RobConfiguration Configuration { get; private set; }
+        public RobIO IO { get; private set; }
+        public RobRapid Rapid { get; private set; }
+        public RobDataService RobData { get; private set; }
+        public RobVcKinematics VcKinematics { get; private set; }
+        public RobVcPanel VcPanel { get; private set; }
+        public RobVirtualTime VirtualTime { get; private set; }
+        public RobInfoStream InfoStream { get; private set; }
+        public event EventHandler ConnectionStateChanged;
+
+        public RobRetainedController GetRetained()
+        {
+            return _retained;
+        }
+
+        public RobServices GetRobServices()
+        {
+            return new RobServices(Controller);
+        }
+
+        /// <summary>
+        /// True when the controller's software version is at least the one given.
+        /// </summary>
+        public bool CheckVersion(int major, int minor, int build = 0)
+        {
+            Version v = Controller.Version;
+            return new Version(v.Major, v.Minor, Math.Max(0, v.Build)) >= new Version(major, minor, build);
+        }
+
+        /// <summary>
+        /// Children of a URL: CONFIG (domains), CONFIG/domain (types), CONFIG/domain/type
+        /// (instances), RAPID/task (modules), EVENTLOGS (categories); empty when missing.
+        /// </summary>
+        public Task<RobObjectInfo[]> TryGetChildren(string url)
+        {
+            string[] parts = (url ?? "").Trim('/').Split('/');
+            IEnumerable<string> names = new string[0];
+            if (parts[0].Equals("CONFIG", StringComparison.OrdinalIgnoreCase))
+            {
+                if (parts.Length == 1)
+                    names = Controller.Config.GetTypeNames(null);
+                else if (parts.Length == 2)
+                    names = Controller.Config.GetTypeNames(parts[1]);
+                else
+                    names = Controller.Config.GetInstanceNames(parts[1], parts[2]);
+            }
+            else if (parts[0].Equals("RAPID", StringComparison.OrdinalIgnoreCase) && parts.Length == 2)
+            {
+                names = Rapid.GetModuleNames(parts[1]);
+            }
+            else if (parts[0].Equals("EVENTLOGS", StringComparison.OrdinalIgnoreCase))
+            {
+                names = VirtualController.EventLogCategories.Keys.Select(k => k.ToString(CultureInfo.InvariantCulture));
+            }
+            return Task.FromResult(names.Select(n => new RobObjectInfo(n)).ToArray());
+        }
+
+        public Task<RobObjectInfo[]> GetChildren(string url)
+        {
+            return TryGetChildren(url);
+        }
+
+        public Task<RobControllerOperatingMode> GetOperatingMode()
+        {
+            return Task.FromResult(Controller.OperatingMode);
+        }
+
+        public Task<RobControllerState> GetControllerState()
+        {
+            return Task.FromResult(Controller.State);
+        }
+
+        public Task Acknowledge(RobAcknowledgeType type)
+        {
+            lock (Controller.SyncRoot)
+            {
+                Controller.Acknowledgements.Add(type);
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task Login(RobCredentials credentials)
+        {
+            return Task.CompletedTask;
+        }
+
+        public IDisposable BlockRestart()
+        {
+            return Controller.BlockRestart();
+        }
+
+        public Task<string> GetControllerInfoXml(RobControllerInfoType type)
+        {
+            return Task.FromResult(Controller.OptionsXml);
+        }
+
+        public Task TryUnsubscribe(uint[] subscriptionIds)
+        {
+            Controller.Unsubscribe(subscriptionIds);
+            return Task.CompletedTask;
+        }
+    }
+
+    public class RobControllerInfo
+    {
+        private VirtualController _vc;
+
+        internal RobControllerInfo(VirtualController vc)
+        {
+            _vc = vc;
+        }
+
+        public string SystemId
+        {
+            get { return _vc.SystemId; }
+        }
+
+        public Version RobotWareVersion
+        {
+            get { return _vc.Version; }
+        }
+
+        public string VCSystemPath
+        {
+            get { return _vc.SystemPath; }
+        }
+    }
+
+    public class RobServices
+    {
+        private VirtualController _vc;
+
+        internal RobServices(VirtualController vc)
+        {
+            _vc = vc;
+        }
+
+        public Task Restart(RobRestartMode mode)
+        {
+            return _vc.Restart(mode);
+        }
+    }
+
+    /// <summary>
+    /// Mastership: the virtual controller has one client at a time, so resources are always
+    /// granted and an action just runs.
+    /// </summary>
+    public class RobMastership
+    {
+        public RobMastershipPolicy Policy { get; set; }
+
+        public Task Request(ApiMastershipResource resource)
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task TryRelease(ApiMastershipResource resource)
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task ExecuteWithResourceAsync(ApiMastershipResource resource, Func<Task> action)
+        {
+            return action();
+        }
+
+        public Task ExecuteWithResourceAsync(RobMastershipResource resource, Func<Task> action)
+        {
+            return action();
+        }
+
+        public Task<T> ExecuteWithResourceAsync<T>(RobMastershipResource resource, Func<Task<T>> action)
+        {
+            return action();
+        }
+    }
+
+    /// <summary>
+    /// Configuration reads and writes on the controller's cfg domains.
+    /// </summary>
+    public class RobConfiguration
+    {
+        private VirtualController _vc;
+
+        internal RobConfiguration(VirtualController vc)
+        {
+            _vc = vc;
+        }
+
+        private CfgInstance Instance(string domain, string type, string instance)
+        {
+            CfgInstance inst = _vc.Config.Find(domain, type, instance);
+            if (inst == null)
+                throw new RobApiException(new RobApiResult(-1), string.Format("CONFIG/{0}/{1}/{2}", domain, type, instance));
+            return inst;
+        }
+
+        /// <summary>
+        /// Converts a configuration value; TRUE/FALSE for bool, invariant culture for numbers.
+        /// </summary>
+        internal static T Convert<T>(string value, T defaultValue)
+        {
+            if (string.IsNullOrEmpty(value))
+                return defaultValue;
+            try
+            {
+                if (typeof(T) == typeof(bool))
+                    return (T)(object)value.Equals("TRUE", StringComparison.OrdinalIgnoreCase);
+                return (T)System.Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (FormatException)
+            {
+                return defaultValue;
+            }
+        }
+
+        /// <summary>
+        /// An attribute value; "" when the instance has no such attribute; throws for a missing
+        /// instance.
+        /// </summary>
+        public Task<string> GetAttributeValue(string domain, string type, string instance, string attribute)
+        {
+            return Task.Run(() => Instance(domain, type, instance).Get(attribute) ?? "");
+        }
+
+        public Task<T> GetAttributeValue<T>(string domain, string type, string instance, string attribute)
+        {
+            return Task.Run(() => Convert(Instance(domain, type, instance).Get(attribute), default(T)));
+        }
+
+        /// <summary>
+        /// An attribute value, or null when the instance or attribute is missing.
+        /// </summary>
+        public Task<string> TryGetAttributeValue(string domain, string type, string instance, string attribute)
+        {
+            return Task.FromResult(_vc.Config.Get(domain, type, instance, attribute));
+        }
+
+        public Task<T> TryGetAttributeValue<T>(string domain, string type, string instance, string attribute, T defaultValue)
+        {
+            return Task.FromResult(Convert(_vc.Config.Get(domain, type, instance, attribute), defaultValue));
+        }
+
+        public Task SetAttributeValue(string domain, string type, string instance, string attribute, string value)
+        {
+            return Task.Run(() => { _vc.Config.Set(Instance(domain, type, instance), attribute, value); });
+        }
+
+        public Task<RobApiResult> TrySetAttributeValue(string domain, string type, string instance, string attribute, string value)
+        {
+            return Task.FromResult(new RobApiResult(_vc.Config.Set(domain, type, instance, attribute, value) ? 0 : -1));
+        }
+
+        /// <summary>
+        /// Sets an attribute of the instance with the given id (RobRetainedCfgInstance.InstanceId).
+        /// </summary>
+        public Task<RobApiResult> TrySetAttributeValue(string domain, string type, string instanceId, string attribute, int index, string value)
+        {
+            return Task.FromResult(new RobApiResult(_vc.Config.Set(_vc.Config.FindById(domain, type, instanceId), attribute, value) ? 0 : -1));
+        }
+    }
+
+    /// <summary>
+    /// Mechanical units: modes, types and base frames from the configuration.
+    /// </summary>
+    public class RobMotion
+    {
+        private VirtualController _vc;
+
+        internal RobMotion(VirtualController vc)
+        {
+            _vc = vc;
+        }
+
+        /// <summary>
+        /// Writes a unit's base frame (millimetres and a quaternion) to its robot's or single's
+        /// base_frame_pos (metres) and base_frame_orient attributes.
+        /// </summary>
+        public Task SetBaseFrame(string mechUnitName, RobTypePose baseFrame)
+        {
+            return Task.Run(() =>
+            {
+                string type = _vc.UnitRobotOrSingle(mechUnitName, out string name);
+                CfgStore cfg = _vc.Config;
+                string[] values =
+                {
+                    Format(baseFrame.x / 1000.0), Format(baseFrame.y / 1000.0), Format(baseFrame.z / 1000.0),
+                    Format(baseFrame.q1), Format(baseFrame.q2), Format(baseFrame.q3), Format(baseFrame.q4)
+                };
+                string[] attributes = { "base_frame_pos_x", "base_frame_pos_y", "base_frame_pos_z", "base_frame_orient_u0", "base_frame_orient_u1", "base_frame_orient_u2", "base_frame_orient_u3" };
+                for (int i = 0; i < attributes.Length; i++)
+                {
+                    cfg.Set("MOC", type, name, attributes[i], values[i]);
+                }
+            });
+        }
+
+        private static string Format(double value)
+        {
+            return value.ToString("R", CultureInfo.InvariantCulture);
+        }
+
+        public Task<RobMechUnitMode> GetMechUnitMode(string mechUnitName)
+        {
+            return Task.Run(() => _vc.GetUnitMode(mechUnitName));
+        }
+
+        public Task SetMechUnitMode(string mechUnitName, RobMechUnitMode mode)
+        {
+            return Task.Run(() => _vc.SetUnitMode(mechUnitName, mode));
+        }
+
+        /// <summary>
+        /// Tcp for a unit whose robot has at least four joints, Robot for a smaller robot,
+        /// DeviceUnit for a unit of singles.
+        /// </summary>
+        public Task<RobMechUnitType> GetMechUnitType(string mechUnitName)
+        {
+            return Task.Run(() =>
+            {
+                _vc.CheckUnit(mechUnitName);
+                if (_vc.UnitRobotOrSingle(mechUnitName, out string name) == "SINGLE")
+                    return RobMechUnitType.DeviceUnit;
+                return _vc.GetUnitJoints(mechUnitName).Length >= 4 ? RobMechUnitType.Tcp : RobMechUnitType.Robot;
+            });
+        }
+
+        /// <summary>
+        /// Conveyor for a unit that a PROC CONVEYOR instance names, Track for a single of a TRACK
+        /// single type, UserDefined for a coordinated base frame, Base otherwise.
+        /// </summary>
+        public Task<RobBaseFrameType> GetBaseFrameType(string mechUnitName)
+        {
+            return Task.Run(() =>
+            {
+                _vc.CheckUnit(mechUnitName);
+                CfgStore cfg = _vc.Config;
+                string type = _vc.UnitRobotOrSingle(mechUnitName, out string name);
+                if (cfg.Find("PROC", "CONVEYOR", mechUnitName) != null)
+                    return RobBaseFrameType.Conveyor;
+                if (type == "SINGLE" && cfg.Get("MOC", "SINGLE_TYPE", cfg.Get("MOC", "SINGLE", name, "use_single_type"), "mechanics") == "TRACK")
+                    return RobBaseFrameType.Track;
+                if (!string.IsNullOrEmpty(cfg.Get("MOC", type, name, "base_frame_coordinated")))
+                    return RobBaseFrameType.UserDefined;
+                return RobBaseFrameType.Base;
+            });
+        }
+    }
+
+    /// <summary>
+    /// I/O signal writes and reads.
+    /// </summary>
+    public class RobIO
+    {
+        private VirtualController _vc;
+
+        internal RobIO(VirtualController vc)
+        {
+            _vc = vc;
+        }
+
+        /// <summary>
+        /// Writes a signal; the status is negative for an unknown signal.
+        /// </summary>
+        public Task<RobApiResult> TryWriteIOSignal(string signal, RobIOSignalWriteMode mode, RobIOSignalValue value, RobIOSignalWriteArguments args, bool physical)
+        {
+            return Task.Run(() =>
+            {
+                bool written = _vc.WriteSignal(signal, new RobIOLogicalValue(value.IsDigital, value.DigitalValue, value.AnalogValue));
+                return new RobApiResult(written ? 0 : -1);
+            });
+        }
+
+        public Task<RobIOSignalProperties> GetIOSignalProperties(string signal)
+        {
+            return Task.Run(() =>
+            {
+                RobIOLogicalValue value = _vc.GetSignal(signal);
+                if (value == null)
+                    throw new RobApiException(new RobApiResult(-1), "Signal " + signal);
+                return new RobIOSignalProperties { LogicalValue = value };
+            });
+        }
+    }
+
+    public class RobIOLogicalValue
+    {
+        internal RobIOLogicalValue(bool isDigital, uint digitalValue, float analogValue)
+        {
+            IsDigital = isDigital;
+            DigitalValue = digitalValue;
+            AnalogValue = analogValue;
+        }
+
+        public bool IsDigital { get; private set; }
+        public uint DigitalValue { get; private set; }
+        public float AnalogValue { get; private set; }
+    }
+
+    public class RobIOSignalProperties
+    {
+        public RobIOLogicalValue LogicalValue { get; internal set; }
+    }
+
+    public class RobIOSignalValue
+    {
+        public ulong Time { get; set; }
+        public RobIOSignalValueQuality Quality { get; set; }
+        public bool IsDigital { get; set; }
+        public uint DigitalValue { get; set; }
+        public float AnalogValue { get; set; }
+    }
+
+    public class RobIOSignalWriteArguments
+    {
+    }
+
+    /// <summary>
+    /// The version of controller software, compared by major then minor.
+    /// </summary>
+    public class RobMediaVersion
+    {
+        private readonly Version _version;
+
+        public RobMediaVersion(uint major, uint minor)
+        {
+            _version = new Version((int)major, (int)minor);
+        }
+
+        public static bool operator >=(RobMediaVersion a, RobMediaVersion b)
+        {
+            return a._version >= b._version;
+        }
+
+        public static bool operator <=(RobMediaVersion a, RobMediaVersion b)
+        {
+            return a._version <= b._version;
+        }
+    }
+
+    /// <summary>
+    /// The virtual panel: operating mode, motors and enabling device.
+    /// </summary>
+    public class RobVcPanel
+    {
+        private VirtualController _vc;
+
+        internal RobVcPanel(VirtualController vc)
+        {
+            _vc = vc;
+        }
+
+        public Task SetOperatingMode(RobControllerOperatingMode mode)
+        {
+            _vc.OperatingMode = mode;
+            return Task.CompletedTask;
+        }
+
+        public Task SetMotorState(bool on)
+        {
+            return Task.Run(() => _vc.SetMotors(on));
+        }
+
+        public Task SetEnablingDeviceState(RobEnablingDeviceState state)
+        {
+            _vc.EnablingDevice = state;
+            return Task.CompletedTask;
+        }
+
+        public Task PressMotorsOn()
+        {
+            return SetMotorState(true);
+        }
+    }
+
+    internal partial class VirtualController
+    {
+        /// <summary>
+        /// The configuration type (ROBOT or SINGLE) and name of the robot, else the first single,
+        /// of a unit; throws for an unknown unit.
+        /// </summary>
+        internal string UnitRobotOrSingle(string mechUnitName, out string name)
+        {
+            CheckUnit(mechUnitName);
+            name = Config.Get("MOC", "MECHANICAL_UNIT", mechUnitName, "use_robot");
+            if (!string.IsNullOrEmpty(name))
+                return "ROBOT";
+            name = Enumerable.Range(0, 6).Select(i => Config.Get("MOC", "MECHANICAL_UNIT", mechUnitName, "use_single_" + i)).FirstOrDefault(s => !string.IsNullOrEmpty(s));
+            return "SINGLE";
+        }
     }
 
     public partial class RobRapid

@@ -1,18 +1,15 @@
-// Stand-in for the host program's internal API (RobotStudio.API.Internal): service registry, controller helpers, options, locks.
+// Stand-in for the host program's internal API (RobotStudio.API.Internal): the service registry,
+// controller helpers that change station objects and raise their events, options, locks, usage
+// log and task helpers.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading.Tasks;
 using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
 using DRAVEVIO.Robotics.RobotStudio.Controllers;
-using RobotStudio.API.Internal;
+using DRAVEVIO.Robotics.RobotStudio.Stations;
 using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Retained;
-using RobotStudio.Services.Rapid;
 
 namespace RobotStudio.API.Internal
 {
@@ -25,32 +22,128 @@ namespace RobotStudio.API.Internal
 
     public enum ApiMastershipResource
     {
-
+        Configuration,
+        Motion,
+        Rapid
     }
 
+    /// <summary>
+    /// Restart modes; the numbers are those of the controller's RobRestartMode.
+    /// </summary>
+    public enum VirtualControllerRestartMode
+    {
+        Restart,
+        ColdStart
+    }
+
+    public enum MappingFailureReason
+    {
+        None,
+        MechanicalUnitNotFound
+    }
+
+    /// <summary>
+    /// The services the host program offers; the host part registers the controller service.
+    /// </summary>
     public static class ApiServices
     {
-        public static IApiSimulatorService Simulator { get; set; }
+        public static IApiSimulatorService Simulator { get; } = new SimulatorService();
         public static IApiControllerService Controller { get; set; }
+
+        private class SimulatorService : IApiSimulatorService
+        {
+            public void RegisterSimActorType(Type simulatedObjectType, Type simActorType)
+            {
+                DRAVEVIO.Robotics.RobotStudio.Stations.Simulator.RegisterActorType(simulatedObjectType, simActorType);
+            }
+        }
     }
 
+    /// <summary>
+    /// Changes station controllers' state and raises their events.
+    /// </summary>
     public static class ControllerHelper
     {
-        public static void SetMappingState(RsIrc5Controller ctrl, ControllerMappingState state) { throw new NotImplementedException(); }
-        public static void SetSystemState(this RsIrc5Controller ctrl, SystemState state) { throw new NotImplementedException(); }
-        public static void SetSystemId(RsIrc5Controller ctrl, string systemId) { throw new NotImplementedException(); }
-        public static void RemoveIrc5ControllerFromStation(RsIrc5Controller ctrl) { throw new NotImplementedException(); }
-        public static void RemoveTaskFromController(RsTask task) { throw new NotImplementedException(); }
-        public static string[] GetBuiltInDataNamesByDataType(string dataType) { throw new NotImplementedException(); }
-        public static int GetNumMechUnitJoints(RsMechanicalUnit mechUnit) { throw new NotImplementedException(); }
-        public static void RaiseMotionEvent(RsIrc5Controller ctrl, string mechUnitName, int signalType, string value, double time) { throw new NotImplementedException(); }
-        public static void RaiseIOSignalEvent(RsIrc5Controller ctrl, string signalName, object value, double time) { throw new NotImplementedException(); }
+        private static readonly Dictionary<string, string[]> _builtInData = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "num", new[] { "reg1", "reg2", "reg3", "reg4", "reg5" } },
+            { "tooldata", new[] { "tool0" } },
+            { "wobjdata", new[] { "wobj0" } },
+            { "loaddata", new[] { "load0" } }
+        };
+
+        public static void SetMappingState(RsIrc5Controller ctrl, ControllerMappingState state)
+        {
+            ctrl.MappingState = state;
+        }
+
+        public static void SetSystemState(this RsIrc5Controller ctrl, SystemState state)
+        {
+            ctrl.SetSystemState(state);
+        }
+
+        public static void SetSystemId(RsIrc5Controller ctrl, string systemId)
+        {
+            ctrl.SystemId = systemId;
+        }
+
+        /// <summary>
+        /// Removes the controller and its objects from the station.
+        /// </summary>
+        public static void RemoveIrc5ControllerFromStation(RsIrc5Controller ctrl)
+        {
+            (ctrl.Parent as Station)?.RemoveController(ctrl);
+            foreach (RsMechanicalUnit unit in ctrl.MechanicalUnits.ToArray())
+            {
+                ctrl.RemoveMechanicalUnit(unit);
+            }
+        }
+
+        public static void RemoveTaskFromController(RsTask task)
+        {
+            (task.Parent as RsIrc5Controller)?.RemoveTask(task);
+        }
+
+        /// <summary>
+        /// The names of the built-in data of a type, for when no controller can answer.
+        /// </summary>
+        public static string[] GetBuiltInDataNamesByDataType(string dataType)
+        {
+            string[] names;
+            return _builtInData.TryGetValue(dataType ?? "", out names) ? (string[])names.Clone() : new string[0];
+        }
+
+        public static int GetNumMechUnitJoints(RsMechanicalUnit mechUnit)
+        {
+            return mechUnit.NumberOfJoints;
+        }
+
+        public static void RaiseMotionEvent(RsIrc5Controller ctrl, string mechUnitName, int signalType, string value, double time)
+        {
+            ctrl.RaiseMotionEvent(mechUnitName, signalType, value, time);
+        }
+
+        public static void RaiseIOSignalEvent(RsIrc5Controller ctrl, string signalName, object value, double time)
+        {
+            ctrl.RaiseIOSignalEvent(signalName, value, time);
+        }
     }
 
+    /// <summary>
+    /// Keeps the controller references of the controller manager.
+    /// </summary>
     public static class ControllerManagerInternal
     {
-        public static void AddVirtualController(RobControllerConnection connection, bool flag, bool remoteController) { throw new NotImplementedException(); }
-        public static Task RemoveStationController(ControllerObjectReference controllerReference) { throw new NotImplementedException(); }
+        public static void AddVirtualController(RobControllerConnection connection, bool flag, bool remoteController)
+        {
+            ControllerManager.ControllerReferences.Add(new ControllerObjectReference(connection.ControllerInfo.SystemId));
+        }
+
+        public static Task RemoveStationController(ControllerObjectReference controllerReference)
+        {
+            ControllerManager.ControllerReferences.Remove(controllerReference);
+            return Task.CompletedTask;
+        }
     }
 
     public interface IApiControllerConnection
@@ -132,6 +225,9 @@ namespace RobotStudio.API.Internal
         void RegisterSimActorType(Type simulatedObjectType, Type simActorType);
     }
 
+    /// <summary>
+    /// The arguments of the MapController event; the handler may ask for a restart.
+    /// </summary>
     public class MapControllerArgs
     {
         public RsIrc5Controller Ctrl { get; set; }
@@ -141,11 +237,6 @@ namespace RobotStudio.API.Internal
         public bool IgnoreLibraryCheck { get; set; }
     }
 
-    public enum MappingFailureReason
-    {
-        MechanicalUnitNotFound
-    }
-
     public class MappingResult
     {
         public MappingFailureReason Reason { get; set; }
@@ -153,39 +244,121 @@ namespace RobotStudio.API.Internal
 
     public static class MechanismHelper
     {
-        public static RsMechanicalUnit GetMechanicalUnitForRobot(Mechanism mechanism) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The robot unit mapped to a mechanism in the active station, else any unit mapped to it.
+        /// </summary>
+        public static RsMechanicalUnit GetMechanicalUnitForRobot(Mechanism mechanism)
+        {
+            RsMechanicalUnit[] units = (Station.ActiveStation?.Irc5Controllers ?? Enumerable.Empty<RsIrc5Controller>())
+                .SelectMany(c => c.MechanicalUnits).Where(u => u.Mechanism == mechanism).ToArray();
+            return units.FirstOrDefault(u => u.MechanicalUnitType == MechanicalUnitType.Robot) ?? units.FirstOrDefault();
+        }
     }
 
+    /// <summary>
+    /// Application options; every option is false unless the host part sets it.
+    /// </summary>
     public static class Options
     {
-        public static object GetValue(string category, string name) { throw new NotImplementedException(); }
+        private static readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+        public static object GetValue(string category, string name)
+        {
+            lock (_values)
+            {
+                object value;
+                return _values.TryGetValue(category + "." + name, out value) ? value : false;
+            }
+        }
+
+        public static void SetValue(string category, string name, object value)
+        {
+            lock (_values) { _values[category + "." + name] = value; }
+        }
     }
 
     public static class RobotStudioAPI
     {
-        public static ISynchronizeInvoke SynchronizeInvoke { get; set; }
+        /// <summary>
+        /// No user interface thread here: timers run on the thread pool.
+        /// </summary>
+        public static ISynchronizeInvoke SynchronizeInvoke
+        {
+            get { return null; }
+        }
     }
 
+    /// <summary>
+    /// The station operation lock; one client at a time here, so it only counts holders.
+    /// </summary>
     public static class StationOperation
     {
-        public static IDisposable Lock(bool block) { throw new NotImplementedException(); }
+        internal static int Holders;
+
+        public static IDisposable Lock(bool block)
+        {
+            System.Threading.Interlocked.Increment(ref Holders);
+            return new Releaser();
+        }
+
+        private sealed class Releaser : IDisposable
+        {
+            private int _disposed;
+
+            public void Dispose()
+            {
+                if (System.Threading.Interlocked.Exchange(ref _disposed, 1) == 0)
+                    System.Threading.Interlocked.Decrement(ref Holders);
+            }
+        }
     }
 
     public static class TaskAndExceptionExtensions
     {
-        public static void PumpingWait(this Task task) { throw new NotImplementedException(); }
-        public static T PumpingResult<T>(this Task<T> task) { throw new NotImplementedException(); }
-        public static Task<bool> WaitAsync(this Task task, int millisecondsTimeout) { throw new NotImplementedException(); }
-        public static Exception Unwrap(this Exception ex) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Waits for the task; no message pump here.
+        /// </summary>
+        public static void PumpingWait(this Task task)
+        {
+            task.GetAwaiter().GetResult();
+        }
+
+        public static T PumpingResult<T>(this Task<T> task)
+        {
+            return task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// True when the task completes within the timeout.
+        /// </summary>
+        public static async Task<bool> WaitAsync(this Task task, int millisecondsTimeout)
+        {
+            return await Task.WhenAny(task, Task.Delay(millisecondsTimeout)) == task;
+        }
+
+        /// <summary>
+        /// The innermost exception of aggregate exceptions.
+        /// </summary>
+        public static Exception Unwrap(this Exception ex)
+        {
+            while (ex is AggregateException && ex.InnerException != null)
+            {
+                ex = ex.InnerException;
+            }
+            return ex;
+        }
     }
 
+    /// <summary>
+    /// The usage log, kept as a list of (event, data).
+    /// </summary>
     public static class UsageLogger
     {
-        public static void Log(string eventName, string data) { throw new NotImplementedException(); }
-    }
+        internal static readonly List<Tuple<string, string>> Entries = new List<Tuple<string, string>>();
 
-    public enum VirtualControllerRestartMode
-    {
-
+        public static void Log(string eventName, string data)
+        {
+            lock (Entries) { Entries.Add(Tuple.Create(eventName, data)); }
+        }
     }
 }

@@ -1,33 +1,46 @@
-// Stand-in for the host program's controller references (DRAVEVIO.Robotics.RobotStudio.Controllers).
+// Stand-in for the host program's controller references (DRAVEVIO.Robotics.RobotStudio.Controllers):
+// the controllers the controller manager knows, by system id.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Threading.Tasks;
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Controllers;
-using RobotStudio.API.Internal;
-using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Retained;
-using RobotStudio.Services.Rapid;
+using System.Linq;
 
 namespace DRAVEVIO.Robotics.RobotStudio.Controllers
 {
     public static class ControllerManager
     {
-        public static ControllerReferenceCollection ControllerReferences { get; set; }
+        public static ControllerReferenceCollection ControllerReferences { get; } = new ControllerReferenceCollection();
     }
 
     public class ControllerObjectReference
     {
+        public ControllerObjectReference(string systemId)
+        {
+            SystemId = systemId;
+        }
 
+        public string SystemId { get; private set; }
     }
 
     public class ControllerReferenceCollection
     {
-        public ControllerObjectReference this[string systemId] { get { throw new NotImplementedException(); } }
+        private readonly List<ControllerObjectReference> _references = new List<ControllerObjectReference>();
+
+        /// <summary>
+        /// The reference of a system id, or null.
+        /// </summary>
+        public ControllerObjectReference this[string systemId]
+        {
+            get { lock (_references) { return _references.FirstOrDefault(r => string.Equals(r.SystemId, systemId, StringComparison.OrdinalIgnoreCase)); } }
+        }
+
+        internal void Add(ControllerObjectReference reference)
+        {
+            lock (_references) { _references.Add(reference); }
+        }
+
+        internal void Remove(ControllerObjectReference reference)
+        {
+            lock (_references) { _references.Remove(reference); }
+        }
     }
 }

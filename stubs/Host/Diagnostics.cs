@@ -1,27 +1,53 @@
-// Stand-in for the host program's application log (DRAVEVIO.Robotics.RobotStudio.Diagnostics).
+// Stand-in for the host program's application log (DRAVEVIO.Robotics.RobotStudio.Diagnostics): the
+// logged exceptions are kept in a list.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Threading.Tasks;
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Controllers;
-using RobotStudio.API.Internal;
-using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Retained;
-using RobotStudio.Services.Rapid;
 
 namespace DRAVEVIO.Robotics.RobotStudio.Diagnostics
 {
     public static class ApplicationLogger
     {
-        public static void LogException(Exception ex) { throw new NotImplementedException(); }
-        public static void LogException(Exception ex, bool flag) { throw new NotImplementedException(); }
-        public static void LogException(string message, Exception ex, bool flag) { throw new NotImplementedException(); }
-        public static void LogExceptionOnce(Exception ex, bool flag) { throw new NotImplementedException(); }
-        public static void LogExceptionOnce(string key, Exception ex, bool flag) { throw new NotImplementedException(); }
+        private static readonly List<Exception> _logged = new List<Exception>();
+        private static readonly HashSet<string> _onceKeys = new HashSet<string>();
+
+        /// <summary>
+        /// The exceptions logged so far.
+        /// </summary>
+        public static IList<Exception> Logged
+        {
+            get { lock (_logged) { return _logged.ToArray(); } }
+        }
+
+        public static void LogException(Exception ex)
+        {
+            lock (_logged) { _logged.Add(ex); }
+        }
+
+        public static void LogException(Exception ex, bool flag)
+        {
+            LogException(ex);
+        }
+
+        public static void LogException(string message, Exception ex, bool flag)
+        {
+            LogException(new Exception(message, ex));
+        }
+
+        public static void LogExceptionOnce(Exception ex, bool flag)
+        {
+            LogExceptionOnce(ex.GetType().FullName + ex.Message, ex, flag);
+        }
+
+        /// <summary>
+        /// Logs the exception unless one was logged under the same key.
+        /// </summary>
+        public static void LogExceptionOnce(string key, Exception ex, bool flag)
+        {
+            lock (_logged)
+            {
+                if (_onceKeys.Add(key ?? ""))
+                    _logged.Add(ex);
+            }
+        }
     }
 }

@@ -1,44 +1,66 @@
-// Stand-in for the host program: logging, project objects and undo (DRAVEVIO.Robotics.RobotStudio).
-using System;
-using System.Collections;
+// Stand-in for the host program (DRAVEVIO.Robotics.RobotStudio): project objects, the user log
+// (kept as a list) and undo steps (no-ops).
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Threading.Tasks;
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Controllers;
-using RobotStudio.API.Internal;
-using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Retained;
-using RobotStudio.Services.Rapid;
 
 namespace DRAVEVIO.Robotics.RobotStudio
 {
-    public class LogMessage
-    {
-        public LogMessage(string text, LogMessageSeverity severity) { }
-    }
-
     public enum LogMessageSeverity
     {
+        Information,
+        Warning,
         Error
     }
 
-    public static class Logger
+    public class LogMessage
     {
-        public static void AddMessage(LogMessage message) { throw new NotImplementedException(); }
+        public LogMessage(string text, LogMessageSeverity severity)
+        {
+            Text = text;
+            Severity = severity;
+        }
+
+        public string Text { get; private set; }
+        public LogMessageSeverity Severity { get; private set; }
     }
 
+    /// <summary>
+    /// The user log.
+    /// </summary>
+    public static class Logger
+    {
+        private static readonly List<LogMessage> _messages = new List<LogMessage>();
+
+        public static IList<LogMessage> Messages
+        {
+            get { lock (_messages) { return _messages.ToArray(); } }
+        }
+
+        public static void AddMessage(LogMessage message)
+        {
+            lock (_messages) { _messages.Add(message); }
+        }
+    }
+
+    /// <summary>
+    /// An object of a project, with its parent.
+    /// </summary>
     public class ProjectObject
     {
+        public string Name { get; set; }
         public ProjectObject Parent { get; set; }
     }
 
+    /// <summary>
+    /// Undo steps: no undo history here.
+    /// </summary>
     public static class UndoContext
     {
-        public static void BeginUndoStep() { throw new NotImplementedException(); }
-        public static void EndUndoStep() { throw new NotImplementedException(); }
+        public static void BeginUndoStep()
+        {
+        }
+
+        public static void EndUndoStep()
+        {
+        }
     }
 }

@@ -1,59 +1,21 @@
-// Stand-in for the host program's simulator (DRAVEVIO.Robotics.RobotStudio.Stations): actors, configurations and a run loop.
+// Stand-in for the host program's simulator (DRAVEVIO.Robotics.RobotStudio.Stations): actor types,
+// the active simulation configuration and a run loop for the host part.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Threading.Tasks;
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Controllers;
-using RobotStudio.API.Internal;
-using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Retained;
-using RobotStudio.Services.Rapid;
 
 namespace DRAVEVIO.Robotics.RobotStudio.Stations
 {
-    public static class Simulator
+    public enum SimulationActorState
     {
-        public static SimulationDataRecorder DataRecorder { get; set; }
-        public static SimulationConfiguration ActiveConfiguration { get; set; }
-        public static double Resolution { get; set; }
-        public static bool FullSpeed { get; set; }
-        public static double SimulationSpeed { get; set; }
+        Stopped,
+        Running
     }
 
-    public class SimulationConfiguration : ProjectObject
+    public enum VirtualTimeMode
     {
-        public ControllerSimulationConfigurationCollection ControllerConfigurations { get; set; }
-        public VirtualTimeMode VirtualTimeMode { get; set; }
-        public ICollection<ProjectObject> SimulatedObjects { get; set; }
-    }
-
-    public class ControllerSimulationConfiguration
-    {
-        public bool AutoStartProgram { get; set; }
-        public bool AutoStopSimulation { get; set; }
-        public int RunMode { get; set; }
-        public TaskSimulationConfigurationCollection TaskConfigurations { get; set; }
-    }
-
-    public class ControllerSimulationConfigurationCollection
-    {
-        public ControllerSimulationConfiguration this[RsIrc5Controller controller] { get { throw new NotImplementedException(); } }
-    }
-
-    public class TaskSimulationConfiguration
-    {
-        public bool Active { get; set; }
-        public string EntryPoint { get; set; }
-    }
-
-    public class TaskSimulationConfigurationCollection
-    {
-        public TaskSimulationConfiguration this[RsTask task] { get { throw new NotImplementedException(); } }
+        FreeRun,
+        TimeSlice
     }
 
     public interface ISimulationActor
@@ -69,14 +31,126 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
         SimulationActorState GetSimulationActorState();
     }
 
-    public enum SimulationActorState
+    /// <summary>
+    /// The simulator: registered actor types, the data recorder and the active configuration.
+    /// </summary>
+    public static class Simulator
     {
-        Stopped,
-        Running
+        private static readonly Dictionary<Type, Type> _actorTypes = new Dictionary<Type, Type>();
+
+        public static SimulationDataRecorder DataRecorder { get; } = new SimulationDataRecorder();
+
+        /// <summary>
+        /// The active station's first simulation configuration.
+        /// </summary>
+        public static SimulationConfiguration ActiveConfiguration
+        {
+            get { return Station.ActiveStation?.SimulationConfigurations[0]; }
+        }
+
+        /// <summary>
+        /// The simulation step in milliseconds.
+        /// </summary>
+        public static double Resolution { get; set; } = 24;
+
+        public static bool FullSpeed { get; set; }
+
+        /// <summary>
+        /// The simulation speed (1 = real time).
+        /// </summary>
+        public static double SimulationSpeed { get; set; } = 1.0;
+
+        internal static void RegisterActorType(Type simulatedObjectType, Type simActorType)
+        {
+            lock (_actorTypes) { _actorTypes[simulatedObjectType] = simActorType; }
+        }
+
+        /// <summary>
+        /// The actor type registered for a simulated object's type, or null.
+        /// </summary>
+        public static Type GetActorType(Type simulatedObjectType)
+        {
+            lock (_actorTypes)
+            {
+                Type actor;
+                return _actorTypes.TryGetValue(simulatedObjectType, out actor) ? actor : null;
+            }
+        }
     }
 
-    public enum VirtualTimeMode
+    /// <summary>
+    /// A simulation configuration: simulated objects, per-controller settings, virtual time mode.
+    /// </summary>
+    public class SimulationConfiguration : ProjectObject
     {
-        FreeRun
+        public ControllerSimulationConfigurationCollection ControllerConfigurations { get; } = new ControllerSimulationConfigurationCollection();
+        public VirtualTimeMode VirtualTimeMode { get; set; }
+        public ICollection<ProjectObject> SimulatedObjects { get; } = new List<ProjectObject>();
+    }
+
+    /// <summary>
+    /// A controller's simulation settings.
+    /// </summary>
+    public class ControllerSimulationConfiguration
+    {
+        public bool AutoStartProgram { get; set; } = true;
+        public bool AutoStopSimulation { get; set; } = true;
+
+        /// <summary>
+        /// The run mode code passed as the cycle of a program start (0 = single cycle).
+        /// </summary>
+        public int RunMode { get; set; }
+
+        public TaskSimulationConfigurationCollection TaskConfigurations { get; } = new TaskSimulationConfigurationCollection();
+    }
+
+    public class ControllerSimulationConfigurationCollection
+    {
+        private readonly Dictionary<RsIrc5Controller, ControllerSimulationConfiguration> _configs = new Dictionary<RsIrc5Controller, ControllerSimulationConfiguration>();
+
+        /// <summary>
+        /// A controller's settings, created with the defaults on first use.
+        /// </summary>
+        public ControllerSimulationConfiguration this[RsIrc5Controller controller]
+        {
+            get
+            {
+                lock (_configs)
+                {
+                    ControllerSimulationConfiguration config;
+                    if (!_configs.TryGetValue(controller, out config))
+                        _configs[controller] = config = new ControllerSimulationConfiguration();
+                    return config;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// A task's simulation settings: active motion tasks start at main.
+    /// </summary>
+    public class TaskSimulationConfiguration
+    {
+        public bool Active { get; set; }
+        public string EntryPoint { get; set; } = "main";
+    }
+
+    public class TaskSimulationConfigurationCollection
+    {
+        private readonly Dictionary<RsTask, TaskSimulationConfiguration> _configs = new Dictionary<RsTask, TaskSimulationConfiguration>();
+
+        public TaskSimulationConfiguration this[RsTask task]
+        {
+            get
+            {
+                lock (_configs)
+                {
+                    TaskSimulationConfiguration config;
+                    if (!_configs.TryGetValue(task, out config))
+                        _configs[task] = config = new TaskSimulationConfiguration { Active = task.IsMotionTask };
+                    return config;
+                }
+            }
+        }
     }
 }

@@ -1,28 +1,29 @@
 // Stand-in for the host program's system services (RobotStudio.Services.Systems).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
+using System.IO;
 using System.Threading.Tasks;
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Controllers;
-using RobotStudio.API.Internal;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using RobotStudio.Services.RobApi;
-using RobotStudio.Services.RobApi.Retained;
-using RobotStudio.Services.Rapid;
 
 namespace RobotStudio.Services.Systems
 {
     public static class RobApiLogger
     {
-        public static void LogRobApiException(object context, RobCtrlType controllerType, RobApiException exception) { throw new NotImplementedException(); }
+        public static void LogRobApiException(object context, RobCtrlType controllerType, RobApiException exception)
+        {
+            ApplicationLogger.LogException(exception);
+        }
     }
 
     public static class SystemHelper
     {
-        public static Task EnsureUsedMedia(string systemPath) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Checks that the system folder is there (the media a virtual controller uses).
+        /// </summary>
+        public static Task EnsureUsedMedia(string systemPath)
+        {
+            if (!Directory.Exists(systemPath))
+                return Task.FromException(new DirectoryNotFoundException(systemPath));
+            return Task.CompletedTask;
+        }
     }
 }

@@ -31,15 +31,6 @@ namespace RobotStudio.Services.RobApi
         {
             return Task.FromResult(Connection.Controller.ExecutionState);
         }
-
-        /// <summary>
-        /// The module names of a task (placeholder until the program model answers it).
-        /// </summary>
-        internal IEnumerable<string> GetModuleNames(string taskName)
-        {
-            string folder = System.IO.Path.Combine(Connection.Controller.SystemPath, "RAPID", taskName);
-            return System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder, "*.mod").Select(f => System.IO.Path.GetFileNameWithoutExtension(f)).ToArray() : new string[0];
-        }
         public Task<RobTaskPanelItem[]> GetTaskPanel() { throw new NotImplementedException(); }
         public Task SetTaskSelectionState(string taskName, RobTaskSelectionState state) { throw new NotImplementedException(); }
         public Task AbortExecutionLevel(string taskName) { throw new NotImplementedException(); }

@@ -334,7 +334,7 @@ namespace RobotStudio.Services.RobApi
             }
             else if (parts[0].Equals("RAPID", StringComparison.OrdinalIgnoreCase) && parts.Length == 2)
             {
-                names = Rapid.GetModuleNames(parts[1]);
+                return Task.FromResult(RapidProgram.GetModuleInfos(Controller, parts[1]) ?? new RobObjectInfo[0]);
             }
             else if (parts[0].Equals("EVENTLOGS", StringComparison.OrdinalIgnoreCase))
             {

@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
+using DRAVEVIO.Robotics.RobotStudio.Stations;
 
 namespace Example
 {
@@ -7,10 +10,26 @@ namespace Example
     /// </summary>
     public static class Program
     {
-        public static int Main(string[] args)
+        public static async Task<int> Main(string[] args)
         {
-            Console.WriteLine("Not yet wired.");
+            RsIrc5Controller ctrl = StationHost.CreateStation(StationHost.SystemFolder("System1"));
+            await StationHost.StartController(ctrl);
+
+            Console.WriteLine("Controller {0}: system {1}, state {2}, {3}", ctrl.Name, ctrl.SystemId, ctrl.SystemState, ctrl.MappingState);
+            foreach (RsMechanicalUnit unit in ctrl.MechanicalUnits)
+            {
+                Console.WriteLine("  unit {0}: {1}, {2} joints, mechanism {3}, base frame at {4}", unit.Name, unit.MechanicalUnitType,
+                    unit.NumberOfJoints, unit.Mechanism?.Name ?? "(none)", Format(unit.BaseFrame.Matrix.Translation));
+            }
+
+            await StationHost.CloseStation();
+            Console.WriteLine("Station closed: controller {0}", ctrl.SystemState);
             return 0;
+        }
+
+        private static string Format(DRAVEVIO.Robotics.Math.Vector3 v)
+        {
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.###}, {1:0.###}, {2:0.###})", v.x, v.y, v.z);
         }
     }
 }

@@ -24,13 +24,18 @@ namespace RobotStudio.Services.RobApi
         /// to the symbols under it (Recursive) or directly in it; SymbolTypes filters the kinds;
         /// built-in data types are found only with Builtin, wherever the block is; RegEx is a
         /// regular expression on the whole name, or the name itself with ExactMatch; DataType
-        /// keeps data of that type (a type name or a type URL such as "RAPID/num").
+        /// keeps data of that type (a type name or a type URL such as "RAPID/num"). A block the
+        /// program does not have (such as an unknown task) fails with a RobApiException.
         /// </summary>
         public Task<RobSymbol[]> SearchSymbols(RobSymbolSearchProperties properties)
         {
             return Call(program =>
             {
                 string block = properties.BlockUrl == null ? null : properties.BlockUrl.Trim('/');
+                if (!string.IsNullOrEmpty(block) && !program.AllSymbols.Any(s => RapidProgram.Same(s.Url, block) || s.Url.StartsWith(block + "/", StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw NotFound("block " + block);
+                }
                 string type = properties.DataType == null ? null : properties.DataType.Trim('/');
                 Func<string, bool> nameMatches = name => true;
                 if (properties.RegEx != null && properties.SearchMethod == RobSymbolSearchMethod.ExactMatch)

@@ -226,7 +226,7 @@ namespace RobotStudio.Services.Controller
             string taskBlockUrl = string.Format("RAPID/{0}", taskName);
             string fullModuleUrl = string.IsNullOrEmpty(moduleName) ? string.Empty : string.Format("{0}/{1}", taskBlockUrl, moduleName);
             string fullProcedureUrl = string.IsNullOrEmpty(fullModuleUrl) || string.IsNullOrEmpty(procedureName) ? string.Empty : string.Format("{0}/{1}", fullModuleUrl, procedureName);
-            bool bProcedureOutsideModule = string.IsNullOrEmpty(fullModuleUrl) && !string.IsNullOrEmpty(fullProcedureUrl);
+            bool bProcedureOutsideModule = string.IsNullOrEmpty(fullModuleUrl) && !string.IsNullOrEmpty(procedureName);
 
             try
             {

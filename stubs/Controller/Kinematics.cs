@@ -55,13 +55,17 @@ namespace RobotStudio.Services.RobApi
         }
 
         /// <summary>
-        /// Moves the unit to the joint position (degrees and millimetres).
+        /// Moves the unit to the joint position (degrees and millimetres); refused in auto mode
+        /// with the motors on (the panel must be in manual, or the motors off).
         /// </summary>
         public Task SetMechUnitPosition(string mechUnitName, RobJointTarget joints)
         {
             try
             {
-                Connection.Controller.SetJointPositions(mechUnitName, joints);
+                VirtualController vc = Connection.Controller;
+                if (vc.OperatingMode == RobControllerOperatingMode.Auto && vc.MotorsOn)
+                    throw new RobApiException(new RobApiResult(-1, RobApiHResult.DATA_CTRLSTATE), "SetMechUnitPosition in auto mode with motors on");
+                vc.SetJointPositions(mechUnitName, joints);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

@@ -67,11 +67,12 @@ namespace Services.Tests
             // The first call is held inside the controller (in manual) while the second starts:
             // run at once, the second would see manual and switch the motors off.
             Task first, second;
+            bool held;
             Monitor.Enter(Vc.SyncRoot);
             try
             {
                 first = Task.Run(() => Service.SetJointValues(Robot, new double[12]));
-                SpinWait.SpinUntil(() => Vc.OperatingMode == RobControllerOperatingMode.ManualFullSpeed, 5000);
+                held = SpinWait.SpinUntil(() => Vc.OperatingMode == RobControllerOperatingMode.ManualFullSpeed, 5000);
                 second = Task.Run(() => Service.SetJointValues(Robot, Target));
                 Thread.Sleep(200);
             }
@@ -80,6 +81,7 @@ namespace Services.Tests
                 Monitor.Exit(Vc.SyncRoot);
             }
             await Task.WhenAll(first, second).WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(held);
             Assert.Equal(10f, RobotAxes()[0]);
             Assert.Equal(RobControllerOperatingMode.Auto, Vc.OperatingMode);
             Assert.True(Vc.MotorsOn);

@@ -82,7 +82,8 @@ namespace Example
         /// The host's MapController handler: the configured tasks exist in the station, every
         /// robot or single unit gets a mechanism (its current one, one passed in, or a new one)
         /// mapped with AssociateMechanismWithMechanicalUnits, a conveyor unit is created, and the
-        /// controller is marked mapped.
+        /// controller is marked mapped. A robot with integrated units (a multi-axis robot) is one
+        /// mechanism mapped with the robot's unit and its integrated units.
         /// </summary>
         public static void MapController(MapControllerArgs args)
         {
@@ -102,26 +103,32 @@ namespace Example
                     VcManager.AddCnvInstance_MechUnitMapping(ctrl, null, new[] { unit.Name });
                     continue;
                 }
+                if (cfg.Robots.Values.Any(r => r.IntegratedMechUnits.Contains(unit.Name)))
+                    continue;
+                VcConfigurationData.CfgRobot robot;
+                string[] unitNames = new[] { unit.Name }.Concat(cfg.Robots.TryGetValue(unit.RobotName ?? "", out robot) ? robot.IntegratedMechUnits : new List<string>()).ToArray();
                 Mechanism mechanism = ctrl.MechanicalUnits[unit.Name]?.Mechanism
                     ?? mechanisms.FirstOrDefault(m => m.Name == unit.Name)
-                    ?? CreateMechanism(cfg, unit.Name);
+                    ?? CreateMechanism(cfg, unitNames);
                 ctrl.GetInternalParentOfType<IRC5ControllerRoot>().AddDummyTask(mechanism);
-                Service.AssociateMechanismWithMechanicalUnits(ctrl, mechanism, new[] { unit.Name }, true);
+                Service.AssociateMechanismWithMechanicalUnits(ctrl, mechanism, unitNames, true);
             }
             ControllerHelper.SetMappingState(ctrl, ControllerMappingState.Mapped);
         }
 
         /// <summary>
-        /// A mechanism with the unit's joints: types from the transmissions, limits from the arms,
-        /// one link per joint and a flange on the last.
+        /// A mechanism with the units' joints in kinematic order (kinematic axis numbers, else as
+        /// configured): types from the transmissions, limits from the arms, one link per joint and
+        /// a flange on the last; a multi-axis robot when it joins several units.
         /// </summary>
-        public static Mechanism CreateMechanism(VcConfigurationData cfg, string unitName)
+        public static Mechanism CreateMechanism(VcConfigurationData cfg, params string[] unitNames)
         {
-            VcConfigurationData.CfgJoint[] joints = cfg.GetMechUnitJointNames(unitName).Select(j => cfg.Joints[j]).ToArray();
+            string unitName = unitNames[0];
+            VcConfigurationData.CfgJoint[] joints = unitNames.SelectMany(cfg.GetMechUnitJointNames).Select(j => cfg.Joints[j]).OrderBy(j => j.KinematicAxisNumber).ToArray();
             Mechanism mechanism = new Mechanism(unitName,
                 joints.Select(j => j.Rotating ? JointType.Revolute : JointType.Linear).ToArray(),
                 joints.Select(j => cfg.Arms[j.Arm].JointMin).ToArray(),
-                joints.Select(j => cfg.Arms[j.Arm].JointMax).ToArray());
+                joints.Select(j => cfg.Arms[j.Arm].JointMax).ToArray()) { MultiAxisRobot = unitNames.Length > 1 };
             for (int i = 0; i < joints.Length; i++)
             {
                 mechanism.ChildInstances.Add(new Link(unitName + "_link" + (i + 1), i) { Parent = mechanism });

@@ -198,7 +198,7 @@ public class VcConfigurationData
          {
             // The type attribute is read only when none of this robot's mech units is a TCP robot
             // or has a user-defined base frame. Integrated robots below read it regardless.
-            if (!MechUnits.Values.Where( mu => mu.RobotName.Equals(robot.Name, StringComparison.InvariantCultureIgnoreCase)).Any(mu => mu.Type == RobMechUnitType.Tcp || mu.BaseFrameType == RobBaseFrameType.UserDefined))
+            if (!MechUnits.Values.Where( mu => string.Equals(mu.RobotName, robot.Name, StringComparison.InvariantCultureIgnoreCase)).Any(mu => mu.Type == RobMechUnitType.Tcp || mu.BaseFrameType == RobBaseFrameType.UserDefined))
             {
                robot.RobotTypeType = _conn.Configuration.GetAttributeValue("MOC", "ROBOT_TYPE", tName, "type").Result;
             }

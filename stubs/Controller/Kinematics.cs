@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 using DRAVEVIO.Robotics.Math;
 
@@ -112,7 +113,9 @@ namespace RobotStudio.Services.RobApi
         /// <summary>
         /// Builds the chain of a mechanical unit from the MOC domain, read through
         /// moc(type, instance, attribute) (null when missing). Null when the unit has neither a
-        /// robot (use_robot) nor a single (use_single_0).
+        /// robot (use_robot) nor a single (use_single_0). A robot whose ROBOT_TYPE names an
+        /// integrated unit (integrated_unit_0) has that unit's joint in its arm; the joints are
+        /// ordered by their kinematic_axis_number (else kept in configuration order).
         /// </summary>
         internal static KinChain Build(string mechUnitName, Func<string, string, string, string> moc)
         {
@@ -125,18 +128,23 @@ namespace RobotStudio.Services.RobApi
                 return null;
             }
             KinChain chain = new KinChain { _base = ReadPose(moc, type, name, "base_frame") };
+            List<string> jointNames = new List<string>();
             for (int index = 0; index < (type == "ROBOT" ? 6 : 1); index++)
             {
-                string jointName = moc(type, name, type == "ROBOT" ? "use_joint_" + index : "use_joint");
-                if (string.IsNullOrEmpty(jointName))
-                {
-                    continue;
-                }
+                jointNames.Add(moc(type, name, type == "ROBOT" ? "use_joint_" + index : "use_joint"));
+            }
+            string integrated = type == "ROBOT" ? moc("ROBOT_TYPE", moc("ROBOT", name, "use_robot_type"), "integrated_unit_0") : null;
+            if (!string.IsNullOrEmpty(integrated))
+            {
+                jointNames.Add(moc("SINGLE", moc("MECHANICAL_UNIT", integrated, "use_single_0"), "use_joint"));
+            }
+            foreach (string jointName in jointNames.Where(j => !string.IsNullOrEmpty(j)).OrderBy(j => Number(moc("JOINT", j, "kinematic_axis_number"), 0)))
+            {
                 Joint j = new Joint();
                 int axis = (int)Number(moc("JOINT", jointName, "logical_axis"), 0);
                 j.Slot = axis >= 1 && axis <= 12 ? axis - 1 : chain._joints.Count;
                 string transmission = moc("JOINT", jointName, "use_transmission");
-                j.Linear = !string.IsNullOrEmpty(transmission) && moc("TRANSMISSION", transmission, "rotating_move") == "FALSE";
+                j.Linear = !string.IsNullOrEmpty(transmission) && moc("TRANSMISSION", transmission, "rotating_move") != "TRUE";
                 j.Locked = moc("JOINT", jointName, "lock_joint_in_ipol") == "TRUE";
                 string arm = moc("JOINT", jointName, "use_arm");
                 if (!string.IsNullOrEmpty(arm))
@@ -180,21 +188,33 @@ namespace RobotStudio.Services.RobApi
         }
 
         /// <summary>
-        /// Inverse kinematics from the reference joints (absent ones count as 0). The result has
-        /// the chain's joints in their slots, the target's external axes elsewhere and 9E9 in
-        /// robot axes the chain does not have; null when the pose is not reached.
+        /// Inverse kinematics from the reference joints (absent ones count as 0). A chain joint on
+        /// an external axis that the target gives (eax_a..f below 9E9, e.g. an integrated unit's
+        /// joint) keeps the target's value. The result has the chain's joints in their slots, the
+        /// target's external axes elsewhere and 9E9 in robot axes the chain does not have; null
+        /// when the pose is not reached.
         /// </summary>
         internal RobJointTarget? Inverse(RobTarget target, RobJointTarget reference, RobTypePose tool)
         {
             float[] v = Unpack(reference);
-            double[] start = new double[_joints.Count];
+            double[] given = TargetAxes(target), start = new double[_joints.Count];
             for (int i = 0; i < start.Length; i++)
             {
                 float r = v[_joints[i].Slot];
-                start[i] = Math.Abs(r) >= NoAxis ? 0 : ToInternal(_joints[i], r);
+                start[i] = !double.IsNaN(given[i]) ? given[i] : Math.Abs(r) >= NoAxis ? 0 : ToInternal(_joints[i], r);
             }
-            double[] q = Solve(ToMatrix(target.pose), ToMatrix(tool), start);
+            double[] q = Solve(ToMatrix(target.pose), ToMatrix(tool), start, given);
             return q == null ? null : Pack(q, target.extax);
+        }
+
+        /// <summary>
+        /// Per chain joint, the value (metres or radians) the target gives on its external axis,
+        /// else NaN.
+        /// </summary>
+        private double[] TargetAxes(RobTarget target)
+        {
+            float[] v = Unpack(new RobJointTarget { extax = target.extax });
+            return _joints.Select(j => j.Slot >= 6 && Math.Abs(v[j.Slot]) < NoAxis ? ToInternal(j, v[j.Slot]) : double.NaN).ToArray();
         }
 
         /// <summary>
@@ -206,6 +226,7 @@ namespace RobotStudio.Services.RobApi
             Matrix4 goal = ToMatrix(target.pose), toolMatrix = ToMatrix(tool);
             List<RobJointTarget> found = new List<RobJointTarget>();
             List<float[]> keys = new List<float[]>();
+            double[] given = TargetAxes(target);
             int[] primes = { 2, 3, 5, 7, 11, 13, 17, 19, 23, 29, 31, 37 };
             for (int seed = 0; seed < 40; seed++)
             {
@@ -217,9 +238,9 @@ namespace RobotStudio.Services.RobApi
                     double lo = Math.Max(j.Lower, -span), hi = Math.Min(j.Upper, span);
                     // Additive recurrence per joint (steps sqrt(prime) mod 1): spread, deterministic.
                     double step = Math.Sqrt(primes[i % primes.Length]) % 1.0;
-                    start[i] = j.Locked ? 0 : lo + (hi - lo) * ((seed * step) % 1.0);
+                    start[i] = !double.IsNaN(given[i]) ? given[i] : j.Locked ? 0 : lo + (hi - lo) * ((seed * step) % 1.0);
                 }
-                double[] q = Solve(goal, toolMatrix, start);
+                double[] q = Solve(goal, toolMatrix, start, given);
                 if (q == null)
                 {
                     continue;
@@ -237,16 +258,19 @@ namespace RobotStudio.Services.RobApi
 
         /// <summary>
         /// Damped least squares (Levenberg-Marquardt) on the position and orientation error;
-        /// steps are clamped to the joint bounds and locked joints stay at their start value.
-        /// Iterates while the error still shrinks; null when it ends above the tolerances.
+        /// steps are clamped to the joint bounds; locked joints and those the target gives (not
+        /// NaN in given) stay at their start value. Iterates while the error still shrinks; null
+        /// when it ends above the tolerances.
         /// </summary>
-        private double[] Solve(Matrix4 goal, Matrix4 tool, double[] start)
+        private double[] Solve(Matrix4 goal, Matrix4 tool, double[] start, double[] given)
         {
             int n = _joints.Count;
             double[] q = new double[n];
+            bool[] held = new bool[n];
             for (int i = 0; i < n; i++)
             {
-                q[i] = _joints[i].Locked ? start[i] : Clamp(_joints[i], start[i]);
+                held[i] = _joints[i].Locked || !double.IsNaN(given[i]);
+                q[i] = held[i] ? start[i] : Clamp(_joints[i], start[i]);
             }
             Vector3[] origins = new Vector3[n], axes = new Vector3[n];
             double[] e = Error(goal, Fk(q, tool, origins, axes));
@@ -261,7 +285,7 @@ namespace RobotStudio.Services.RobApi
                     Vector3 z = axes[i];
                     Vector3 lin = _joints[i].Linear ? z : Cross(z, tcp - origins[i]);
                     Vector3 ang = _joints[i].Linear ? new Vector3(0, 0, 0) : z;
-                    jac[i] = _joints[i].Locked ? new double[6] : new[] { lin.x, lin.y, lin.z, ang.x, ang.y, ang.z };
+                    jac[i] = held[i] ? new double[6] : new[] { lin.x, lin.y, lin.z, ang.x, ang.y, ang.z };
                 }
                 // (J^T J + lambda I) dq = J^T e
                 double[,] a = new double[n, n + 1];
@@ -277,7 +301,7 @@ namespace RobotStudio.Services.RobApi
                 double[] next = new double[n];
                 for (int i = 0; i < n; i++)
                 {
-                    next[i] = _joints[i].Locked ? q[i] : Clamp(_joints[i], q[i] + dq[i]);
+                    next[i] = held[i] ? q[i] : Clamp(_joints[i], q[i] + dq[i]);
                 }
                 double[] nextError = Error(goal, Fk(next, tool, null, null));
                 double nextCost = Dot(nextError, nextError);

@@ -76,7 +76,10 @@ namespace RobotStudio.Services.RobApi
 
         internal void SetTimeMode(RobVirtualTimeMode mode)
         {
-            UpdateClock();
+            // Entering time-slice mode holds the clock at its last reading: the host's set-up
+            // time just before (at full speed counted up to 100 times) would run the program.
+            if (mode != RobVirtualTimeMode.WholeSync)
+                UpdateClock();
             lock (SyncRoot)
             {
                 _timeMode = mode;

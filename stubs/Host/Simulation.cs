@@ -2,6 +2,7 @@
 // the active simulation configuration and a run loop for the host part.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace DRAVEVIO.Robotics.RobotStudio.Stations
@@ -63,6 +64,74 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
         internal static void RegisterActorType(Type simulatedObjectType, Type simActorType)
         {
             lock (_actorTypes) { _actorTypes[simulatedObjectType] = simActorType; }
+        }
+
+        /// <summary>
+        /// Runs a simulation of the active configuration until <paramref name="duration"/> ms of
+        /// simulation time have passed or no actor runs any more: creates the registered actors
+        /// of the simulated objects, initializes, prepares and starts them, then steps them (time
+        /// slice: steps of Resolution; free run: every Resolution ms of wall time, the step the
+        /// actors suggest) and stops them. Returns the simulation time reached.
+        /// </summary>
+        public static async Task<double> Run(double duration)
+        {
+            SimulationConfiguration config = ActiveConfiguration;
+            List<ISimulationActor> actors = new List<ISimulationActor>();
+            foreach (ProjectObject simulatedObject in config.SimulatedObjects.ToArray())
+            {
+                Type actorType = GetActorType(simulatedObject.GetType());
+                if (actorType == null)
+                    continue;
+                ISimulationActor actor = (ISimulationActor)Activator.CreateInstance(actorType);
+                actor.Initialize(simulatedObject);
+                actors.Add(actor);
+            }
+            actors.Sort((a, b) => a.Priority.CompareTo(b.Priority));
+            bool freeRun = config.VirtualTimeMode == VirtualTimeMode.FreeRun;
+            double time = 0;
+            try
+            {
+                foreach (ISimulationActor actor in actors)
+                {
+                    if (!await actor.BeforeStart())
+                        return time;
+                }
+                foreach (ISimulationActor actor in actors)
+                {
+                    await actor.Start();
+                }
+                while (time < duration && actors.Any(a => a.GetSimulationActorState() == SimulationActorState.Running))
+                {
+                    double step = Resolution, minStep = 0;
+                    if (freeRun)
+                    {
+                        await Task.Delay(TimeSpan.FromMilliseconds(Resolution));
+                        foreach (ISimulationActor actor in actors)
+                        {
+                            actor.QuerySimStep(time, ref step, ref minStep);
+                        }
+                    }
+                    double next = time + System.Math.Max(step, minStep);
+                    foreach (ISimulationActor actor in actors)
+                    {
+                        await actor.BeginSetSimTime(next, time);
+                    }
+                    foreach (ISimulationActor actor in actors)
+                    {
+                        await actor.EndSetSimTime(next);
+                    }
+                    time = next;
+                }
+            }
+            finally
+            {
+                foreach (ISimulationActor actor in actors)
+                {
+                    await actor.Stop();
+                    (actor as IDisposable)?.Dispose();
+                }
+            }
+            return time;
         }
 
         /// <summary>

@@ -22,6 +22,14 @@ namespace Example
                     unit.NumberOfJoints, unit.Mechanism?.Name ?? "(none)", Format(unit.BaseFrame.Matrix.Translation));
             }
 
+            // A short simulation in time slices: the controller runs main's MoveAbsJ moves, one per
+            // slice, and the robot's mechanism follows; the program's end stops the simulation.
+            Simulator.ActiveConfiguration.VirtualTimeMode = VirtualTimeMode.TimeSlice;
+            double time = await Simulator.Run(2000);
+            Mechanism robot = ctrl.MechanicalUnits["ROB_1"].Mechanism;
+            Console.WriteLine("Simulation: stopped after {0} ms; ROB_1 joints (deg): {1}", time,
+                string.Join(", ", robot.GetJointValues().Select(v => (v * 180 / Math.PI).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))));
+
             await StationHost.CloseStation();
             Console.WriteLine("Station closed: controller {0}", ctrl.SystemState);
             return 0;

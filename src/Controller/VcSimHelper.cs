@@ -192,7 +192,8 @@ namespace RobotStudio.Services.Controller
             }
             finally
             {
-                _timerLock.Release();
+                // Dispose may have run while this tick awaited; the lock is gone then.
+                _timerLock?.Release();
             }
         }
 

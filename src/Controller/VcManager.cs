@@ -859,12 +859,10 @@ namespace RobotStudio.Services.Controller
             if (def.Flanges.Length == 1) //TCP flange - return 0 - also happens for GENKIN
                 return 0;
 
-            // The condition does not depend on i, so the loop returns 0 when any link has
-            // jointIndex as its parent joint, and otherwise throws.
             for (int i = 0; i < def.Flanges.Length; ++i)
             {
                 if (mechanism.ChildInstances
-                    .Where(link => mechanism.GetParentJoint(link, out int linkIndex) && linkIndex == jointIndex)
+                    .Where(link => link == def.Flanges[i].Link && mechanism.GetParentJoint(link, out int linkIndex) && linkIndex == jointIndex)
                     .FirstOrDefault() != null)
                 {
                     return i;

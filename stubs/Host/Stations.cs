@@ -139,7 +139,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
 
     public class MechanismDef
     {
-        public object[] Flanges { get; internal set; }
+        public Flange[] Flanges { get; internal set; }
     }
 
     public class FwdSolution
@@ -267,7 +267,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
 
         public MechanismDef GetDefinition()
         {
-            return new MechanismDef { Flanges = Flanges.Cast<object>().ToArray() };
+            return new MechanismDef { Flanges = Flanges.ToArray() };
         }
 
         public void GetJointLimits(out double[] minLimits, out double[] maxLimits)

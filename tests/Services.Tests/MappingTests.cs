@@ -137,15 +137,17 @@ namespace Services.Tests
         [Theory]
         [InlineData(1, 2, 0)]
         [InlineData(2, 1, 0)]
+        [InlineData(2, 4, 1)]
         [InlineData(2, 2, -1)]
         [InlineData(0, 1, -1)]
-        public void TheFlangeIndexIsZeroForOneFlangeOrAJointWithALink(int flanges, int joint, int expected)
+        public void TheFlangeIndexIsThatOfTheFlangeOnTheJointsLink(int flanges, int joint, int expected)
         {
-            // Three joints; links on the first two only.
-            Mechanism mechanism = new Mechanism("M", new JointType[3], new double[3], new double[3]);
-            mechanism.ChildInstances.Add(new Link("L0", 0));
+            // Five joints; links on joints 1, 2 and 4; flange 0 on joint 1's link, flange 1 on joint 4's.
+            Mechanism mechanism = new Mechanism("M", new JointType[5], new double[5], new double[5]);
             mechanism.ChildInstances.Add(new Link("L1", 1));
-            mechanism.Flanges.AddRange(Enumerable.Repeat(new Flange(mechanism.ChildInstances[1], Matrix4.Identity), flanges));
+            mechanism.ChildInstances.Add(new Link("L2", 2));
+            mechanism.ChildInstances.Add(new Link("L4", 4));
+            mechanism.Flanges.AddRange(new[] { 0, 2 }.Take(flanges).Select(link => new Flange(mechanism.ChildInstances[link], Matrix4.Identity)));
             if (expected < 0)
                 Assert.Throws<ApplicationException>(() => VcManager.GetFlangeIndexFromMechJoint(mechanism, joint));
             else

@@ -116,7 +116,7 @@ namespace RobotStudio.Services.Controller
             // Setting the attribute needs configuration mastership.
             await conn.Mastership.ExecuteWithResourceAsync(RobApi.RobMastershipResource.Configuration, () =>
             {
-                return conn.Configuration.SetAttributeValue("MOC", "ROBOT", mechUnit.Name, "base_frame_coordinated", robotSingleName);
+                return conn.Configuration.SetAttributeValue("MOC", "ROBOT", GetRobotSingleName(mechUnit), "base_frame_coordinated", robotSingleName);
             });
         }
 
@@ -507,7 +507,7 @@ namespace RobotStudio.Services.Controller
                     return false;
                 }
                 // Exceptions are logged and count as false.
-                isMultiAxisRobot = configData.HasIntegratedUnits(mechUnit.Name);
+                isMultiAxisRobot = configData.HasIntegratedUnits(configData.GetRobotSingleName(mechUnit.Name));
             }
             catch (Exception ex)
             {
@@ -1428,6 +1428,7 @@ namespace RobotStudio.Services.Controller
                 SymbolTypes = RobApi.RobSymbolType.Any,
                 SearchMethod = RobApi.RobSymbolSearchMethod.ExactMatch,
                 Recursive = true,
+                BlockUrl = taskBlockUrl,
                 RegEx = declarationBaseName,
             };
             // Searches every symbol kind by exact name. If nothing matches, the base name is used
@@ -1727,7 +1728,7 @@ namespace RobotStudio.Services.Controller
                 return "";
             var conn = ctrl.GetControllerConnection();
             var configData = VcManager.GetConfigData(ctrl);
-            return configData.GetRobotType(mechUnit.Name);
+            return configData.GetRobotType(configData.GetRobotSingleName(mechUnit.Name));
         }
 
         public Task<double[]> GetInverseKinematics(RsMechanicalUnit mechUnit, Matrix4 pose, int nJoints, double[] refValues, Matrix4 toolMat, bool bFixedObject, bool bSilentLog)

@@ -834,7 +834,7 @@ namespace RobotStudio.Services.Controller
             mechUnit.SetMechanismJointIndex(manipMechUnits);
 
             // A null mechanism is passed so that only the joint indexes change in the helper.
-            if (!GetSimHelper(irc5Ctrl).ChangeMechUnitData(mechUnitName, null, manipMechUnits))
+            if (!GetSimHelper(irc5Ctrl).ChangeMechUnitData(mechUnit.Name, null, manipMechUnits))
             {
                 throw new ApplicationException();
             }

@@ -63,6 +63,14 @@ namespace Services.Tests
         }
 
         [Fact]
+        public async Task AUnitWhoseRobotHasAnotherNameAnswersForThatRobot()
+        {
+            await OpenCopy("System2", RenameRobots);
+            Assert.Equal("SEVEN_AXIS_ARM", Service.GetRobotType(Unit("ROB_1")));
+            Assert.True(Service.IsMultiAxisRobot(Unit("ROB_1")));
+        }
+
+        [Fact]
         public async Task ActivationIsRefusedForSharedDrivesAndAxesAndTheModeReachesTheController()
         {
             RsMechanicalUnit stn1 = Unit("STN_1"), stn2 = Unit("STN_2"), stn3 = Unit("STN_3");

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using DRAVEVIO.Robotics.Math;
 using DRAVEVIO.Robotics.RobotStudio.Stations;
 using Example;
@@ -132,6 +133,16 @@ namespace Services.Tests
             Assert.Equal(MechanicalUnitActivationMode.On, conveyor.ActivationMode);
             Assert.Equal(0.2, conveyor.BaseFrame.Matrix.Translation.z, 9);
             Assert.Null(SimMapping("CNV1", "Mechanism"));
+        }
+
+        [Fact]
+        public async Task JointIndexesChangeForAUnitNamedByItsRobot()
+        {
+            await OpenCopy("System1", RenameRobots);
+            int[] reversed = { 5, 4, 3, 2, 1, 0 };
+            VcManager.ChangeJointIndexInMechUnit(Ctrl, "RB_1", reversed);
+            Assert.Equal(reversed, Ctrl.MechanicalUnits["ROB_1"].GetMechanismJointIndex());
+            Assert.Equal(reversed, SimMapping("ROB_1", "JointIndex"));
         }
 
         [Theory]

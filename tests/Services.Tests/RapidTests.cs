@@ -49,6 +49,19 @@ namespace Services.Tests
             Assert.Equal("Run", Service.CreateUniqueNameInTask(Rob1, "Run"));
         }
 
+        [Fact]
+        public async Task ANameIsUniqueInItsOwnTaskOnly()
+        {
+            await OpenCopy("System2", (file, text) => text);
+            RsTask left = Ctrl.Tasks.First(t => t.Name == "T_ROB1"), right = Ctrl.Tasks.First(t => t.Name == "T_ROB2");
+            string module = "Temp", procedure = "rightMove";
+            Assert.True(Service.EnsureTemporaryProcedure(right, ref module, ref procedure));
+            Assert.Equal("rightMove", Service.CreateUniqueNameInTask(left, "rightMove"));
+            procedure = "leftMove";
+            Assert.True(Service.EnsureTemporaryProcedure(left, ref module, ref procedure));
+            Assert.Equal("Temp", module);
+        }
+
         [Theory]
         // A procedure outside a module sees no local data (routine data, LOCAL module data).
         [InlineData("T_ROB1", "", "num", true, "counter,speedFactor")]

@@ -214,7 +214,7 @@ namespace RobotStudio.Services.RobApi
                     module.Symbols.Add(new RapidDecl
                     {
                         Kind = kind == "VAR" ? RobSymbolType.VariableDeclaration : kind == "PERS" ? RobSymbolType.PersistantVariable : RobSymbolType.Constant,
-                        Task = task, Module = module, Routine = routine, Local = routine != null || d.Groups[1].Success,
+                        Task = task, Module = module, Routine = routine, Local = routine != null || Same(d.Groups[1].Value, "LOCAL"),
                         DataType = d.Groups[3].Value, Name = d.Groups[4].Value, Value = d.Groups[6].Value,
                         Dimensions = d.Groups[5].Success ? d.Groups[5].Value.Split(',').Select(ParseDimension).ToArray() : new int[0],
                         StartLine = startLine, StartColumn = startColumn, EndLine = i + 1, EndColumn = column + trimmed.Length - 1

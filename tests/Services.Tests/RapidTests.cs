@@ -29,6 +29,7 @@ namespace Services.Tests
             Assert.Equal("0", await Service.GetDataDeclarationByScope(Ctrl, "RAPID/T_ROB1/MainModule/main", "moves"));
             Assert.Equal("5", await Service.GetDataDeclarationByScope(Ctrl, "/System1/RAPID/T_ROB1/DataModule/pick", "counter"));
             Assert.Equal("0", await Service.GetDataDeclarationByScope(Ctrl, "RAPID/T_ROB1", "counter"));
+            Assert.StartsWith("[TRUE,[[0,0,100]", await Service.GetDataDeclarationByScope(Ctrl, "RAPID/T_ROB1", "gripper"));
             Assert.Null(await Service.GetDataDeclarationByScope(Ctrl, "RAPID/T_ROB1/MainModule", "moves"));
             Assert.Null(await Service.GetDataDeclarationByScope(Ctrl, "RAPID/T_ROB1", "unknown"));
 
@@ -52,6 +53,8 @@ namespace Services.Tests
         [Theory]
         // A procedure outside a module sees no local data (routine data, LOCAL module data).
         [InlineData("T_ROB1", "", "num", true, "counter,speedFactor")]
+        // TASK data is seen in the whole task.
+        [InlineData("T_ROB1", "", "tooldata", true, "tool0,gripper")]
         // An unresolved type searches all of RAPID as well: the task's own system data once.
         [InlineData("T_ROB1", "MainModule", "tooldata", false, "tool0,gripper")]
         // The controller cannot answer for a task it does not have: the built-in names.

@@ -165,7 +165,8 @@ namespace RobotStudio.Services.RobApi
 
         /// <summary>
         /// A task's program pointer: the MoveAbsJ moves of its routine, the next one to run, and
-        /// the units they move (the robot units for a motion task, none otherwise).
+        /// the units they move (for a motion task the robot of its unit group, or every robot
+        /// unit when it has no group; none otherwise).
         /// </summary>
         private sealed class TaskRun
         {
@@ -244,9 +245,11 @@ namespace RobotStudio.Services.RobApi
             if (routine == null)
                 throw RobRapid.NotFound("routine " + routineName + " in " + taskName);
             bool motionTask = Config.Get("SYS", "CAB_TASKS", taskName, "MotionTask") == "TRUE";
+            string group = Config.Get("SYS", "CAB_TASKS", taskName, "UseMechanicalUnitGroup");
             TaskRun run = new TaskRun
             {
-                Units = Config.GetInstanceNames("MOC", "MECHANICAL_UNIT").Where(u => motionTask && !string.IsNullOrEmpty(Config.Get("MOC", "MECHANICAL_UNIT", u, "use_robot"))).ToArray()
+                Units = Config.GetInstanceNames("MOC", "MECHANICAL_UNIT").Where(u => motionTask && !string.IsNullOrEmpty(Config.Get("MOC", "MECHANICAL_UNIT", u, "use_robot"))
+                    && (string.IsNullOrEmpty(group) || RapidProgram.Same(Config.Get("SYS", "MECHANICAL_UNIT_GROUP", group, "Robot"), u))).ToArray()
             };
             for (int line = routine.StartLine + 1; line < routine.EndLine; line++)
             {

@@ -131,4 +131,27 @@ namespace Services.Tests
             Assert.Equal(string.Format("T_ROB1/MainModule/main/{0}|{1}|{2}|{3}", last, caller, lines[last - 1].Substring(8), data), target);
         }
     }
+
+    /// <summary>
+    /// J13 on the test system's two motion tasks, each with its own unit group.
+    /// </summary>
+    public class TwoTaskSimulationTests : StationTest
+    {
+        protected override string SystemName
+        {
+            get { return "System2"; }
+        }
+
+        [Fact]
+        public async Task EachRobotEndsAtTheLastTargetOfItsOwnTask()
+        {
+            Simulator.ActiveConfiguration.VirtualTimeMode = VirtualTimeMode.TimeSlice;
+
+            await Simulator.Run(5000);
+
+            Func<string, float[]> at = unit => new[] { Vc.GetJointPositions(unit).robax.rax_1, Vc.GetJointPositions(unit).robax.rax_2 };
+            Assert.Equal(new float[] { 20, 10 }, at("ROB_1"));
+            Assert.Equal(new float[] { -15, 25 }, at("ROB_2"));
+        }
+    }
 }

@@ -573,13 +573,13 @@ namespace RobotStudio.Services.RobApi
         }
 
         /// <summary>
-        /// An instance by name, or null.
+        /// An instance by name (the first of that name) or by id, or null.
         /// </summary>
         internal CfgInstance Find(string domain, string type, string instance)
         {
             lock (_lock)
             {
-                return GetType(domain, type, false)?.FirstOrDefault(i => string.Equals(i.Name, instance, StringComparison.OrdinalIgnoreCase));
+                return GetType(domain, type, false)?.FirstOrDefault(i => string.Equals(i.Name, instance, StringComparison.OrdinalIgnoreCase) || i.Id == instance);
             }
         }
 
@@ -618,11 +618,13 @@ namespace RobotStudio.Services.RobApi
         }
 
         /// <summary>
-        /// The instance names of a type, in file order; empty when the type is missing.
+        /// The instance names of a type, in file order; an instance whose name an earlier one
+        /// already has is listed by its id, so each listed name reads its own instance. Empty when
+        /// the type is missing.
         /// </summary>
         internal IEnumerable<string> GetInstanceNames(string domain, string type)
         {
-            return (GetInstances(domain, type) ?? new CfgInstance[0]).Select(i => i.Name).ToArray();
+            return (GetInstances(domain, type) ?? new CfgInstance[0]).Select(i => Find(domain, type, i.Name) == i ? i.Name : i.Id).ToArray();
         }
 
         /// <summary>

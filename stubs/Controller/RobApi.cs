@@ -484,7 +484,8 @@ namespace RobotStudio.Services.RobApi
         }
 
         /// <summary>
-        /// Converts a configuration value; TRUE/FALSE for bool, invariant culture for numbers.
+        /// Converts a configuration value; TRUE/FALSE for bool, invariant culture for numbers, a
+        /// number with a fraction rounded for a whole-number type.
         /// </summary>
         internal static T Convert<T>(string value, T defaultValue)
         {
@@ -494,6 +495,8 @@ namespace RobotStudio.Services.RobApi
             {
                 if (typeof(T) == typeof(bool))
                     return (T)(object)value.Equals("TRUE", StringComparison.OrdinalIgnoreCase);
+                if (typeof(T) != typeof(string) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
+                    return (T)System.Convert.ChangeType(number, typeof(T), CultureInfo.InvariantCulture);
                 return (T)System.Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
             }
             catch (FormatException)

@@ -24,6 +24,16 @@ namespace Services.Tests
             + "      -Name \"c1Start\" -CommandType \"StartWinWidth\" -Unit \"qtrack1\" -Value \"200\"\n"
             + "      -Name \"c1Sync\" -CommandType \"SyncSeparation\" -Unit \"qtrack1\" -Value \"50\"\n";
 
+        private const string TwoDevicesEio = "EIO:CFG_1.0:6:0::\n#\nDEVICENET_COMMAND:\n\n"
+            + "      -Name \"CountsPerMeter\" -Device \"qtrack2\" -Value \"5000\"\n"
+            + "      -Name \"QueueTrckDist\" -Device \"qtrack2\" -Value \"300\"\n"
+            + "      -Name \"StartWinWidth\" -Device \"qtrack2\" -Value \"400\"\n"
+            + "      -Name \"SyncSeparation\" -Device \"qtrack2\" -Value \"60\"\n"
+            + "      -Name \"CountsPerMeter\" -Device \"qtrack1\" -Value \"10000\"\n"
+            + "      -Name \"QueueTrckDist\" -Device \"qtrack1\" -Value \"100\"\n"
+            + "      -Name \"StartWinWidth\" -Device \"qtrack1\" -Value \"200\"\n"
+            + "      -Name \"SyncSeparation\" -Device \"qtrack1\" -Value \"50\"\n";
+
         private readonly ConveyorService _cnv = new ConveyorService();
         private string _copy;
 
@@ -131,6 +141,22 @@ namespace Services.Tests
             Assert.Equal("12000", Vc.Config.Get("EIO", "EIO_COMMAND", "c1Counts", "Value"));
             Assert.Equal("5000", Vc.Config.Get("EIO", "EIO_COMMAND", "c2Counts", "Value"));
             Assert.Equal("c1CntFromEnc", Vc.Config.Get("PROC", "CONVEYOR_CAN_SENSOR", "CNV1_SENSOR", "count_from_enc"));
+        }
+
+        [Fact]
+        public async Task ASecondDeviceReadsBackItsOwnCommandsAndAMaxDistanceWithAFraction()
+        {
+            await OpenCopy("System1", null, TwoDevicesEio);
+            ConveyorConnection conn = AddConveyor();
+            _cnv.UpdateConnectionFromController(conn);
+            Assert.Equal(Tuple.Create(10000u, 0.1, 0.2, 0.05), Tuple.Create(conn.CountsPerMeter, conn.QueueTrackingDistance, conn.StartWindowWidth, conn.SyncSeparation));
+
+            conn.MaximumDistance = 16.35;
+            Assert.True(await _cnv.UpdateControllerFromConnection(conn));
+            await StationHost.StartController(Ctrl);
+            Assert.True(_cnv.IsSetupUpdated(conn));
+            VcManager.GetConveyorProperties(Ctrl, "CNV1", out string unit, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out uint counts);
+            Assert.Equal("qtrack1 10000", unit + " " + counts);
         }
 
         [Theory]

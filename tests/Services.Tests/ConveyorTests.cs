@@ -35,14 +35,6 @@ namespace Services.Tests
             + "      -Name \"SyncSeparation\" -Device \"qtrack1\" -Value \"50\"\n";
 
         private readonly ConveyorService _cnv = new ConveyorService();
-        private string _copy;
-
-        public override async Task DisposeAsync()
-        {
-            await base.DisposeAsync();
-            if (_copy != null && Directory.Exists(_copy))
-                Directory.Delete(_copy, true);
-        }
 
         [Fact]
         public void ChecksFindTheConnectionAndCompareItWithTheController()
@@ -174,7 +166,7 @@ namespace Services.Tests
             conn.StartWindowWidth = 0.25;
             Assert.False(_cnv.IsSetupUpdated(conn));
             Assert.True(await _cnv.UpdateControllerFromConnection(conn));
-            string pib = Path.Combine(_copy, ConveyorPibFileParameters.FileName);
+            string pib = Path.Combine(Copy, ConveyorPibFileParameters.FileName);
             Assert.Equal(file, string.Join(" ", File.ReadAllLines(pib)));
 
             File.Delete(pib);
@@ -216,24 +208,10 @@ namespace Services.Tests
         /// Closes the station and opens one on a copy of a system, with another version and
         /// EIO.cfg when given.
         /// </summary>
-        private async Task OpenCopy(string system, string version = null, string eio = null)
+        private Task OpenCopy(string system, string version = null, string eio = null)
         {
-            await StationHost.CloseStation();
-            string from = StationHost.SystemFolder(system);
-            _copy = Path.Combine(Path.GetTempPath(), "cnv" + Guid.NewGuid().ToString("N"));
-            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(_copy, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to);
-            }
-            string xml = Path.Combine(_copy, "system.xml");
-            if (version != null)
-                File.WriteAllText(xml, File.ReadAllText(xml).Replace("6.8.0", version));
-            if (eio != null)
-                File.WriteAllText(Path.Combine(_copy, "SYSPAR", "EIO.cfg"), eio);
-            Ctrl = StationHost.CreateStation(_copy);
-            await StationHost.StartController(Ctrl);
+            return OpenCopy(system, (file, text) => file == "system.xml" && version != null ? text.Replace("6.8.0", version)
+                : file == Path.Combine("SYSPAR", "EIO.cfg") && eio != null ? eio : text);
         }
     }
 }

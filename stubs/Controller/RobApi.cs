@@ -237,16 +237,25 @@ namespace RobotStudio.Services.RobApi
 
         private RobControllerConnection(VirtualController vc)
         {
-            Controller = vc;
             _connected = true;
             Mastership = new RobMastership();
+            Rapid = new RobRapid { Connection = this };
+            RobData = new RobDataService { Connection = this };
+            VcKinematics = new RobVcKinematics { Connection = this };
+            Attach(vc);
+        }
+
+        /// <summary>
+        /// Binds the connection's services to a controller: the one it connects to, or the one
+        /// started again after its system was stopped.
+        /// </summary>
+        internal void Attach(VirtualController vc)
+        {
+            Controller = vc;
             ControllerInfo = new RobControllerInfo(vc);
             Motion = new RobMotion(vc);
             Configuration = new RobConfiguration(vc);
             IO = new RobIO(vc);
-            Rapid = new RobRapid { Connection = this };
-            RobData = new RobDataService { Connection = this };
-            VcKinematics = new RobVcKinematics { Connection = this };
             VcPanel = new RobVcPanel(vc);
             VirtualTime = new RobVirtualTime(vc);
             InfoStream = new RobInfoStream(vc);

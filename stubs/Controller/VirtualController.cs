@@ -18,6 +18,7 @@ namespace RobotStudio.Services.RobApi
     internal partial class VirtualController
     {
         private static readonly Dictionary<string, VirtualController> _running = new Dictionary<string, VirtualController>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, RobControllerConnection[]> _lost = new Dictionary<string, RobControllerConnection[]>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Guards the controller's state; connections may call from any thread.
@@ -46,37 +47,48 @@ namespace RobotStudio.Services.RobApi
 
         /// <summary>
         /// Starts the system in a folder, or returns it when it already runs; a reset to base
-        /// reloads the files of a running system.
+        /// reloads the files of a running system. The connections lost when the system was
+        /// stopped come back connected to the started one.
         /// </summary>
         internal static VirtualController Start(string systemPath, bool resetToBase)
         {
             string systemXml = File.ReadAllText(Path.Combine(systemPath, "system.xml"));
             string systemId = (string)XDocument.Parse(systemXml).Root.Attribute("id") ?? Path.GetFileName(systemPath.TrimEnd('/', '\\'));
+            VirtualController vc;
+            RobControllerConnection[] lost = null;
             lock (_running)
             {
-                VirtualController vc;
                 if (!_running.TryGetValue(systemId, out vc))
                 {
                     vc = new VirtualController { SystemId = systemId, SystemPath = systemPath };
                     _running.Add(systemId, vc);
                     vc.Load();
+                    if (_lost.TryGetValue(systemId, out lost))
+                        _lost.Remove(systemId);
                 }
                 else if (resetToBase)
                 {
                     vc.Load();
                 }
-                return vc;
             }
+            foreach (RobControllerConnection conn in lost ?? new RobControllerConnection[0])
+            {
+                conn.Attach(vc);
+                vc.AddConnection(conn);
+                conn.SetConnected(true);
+            }
+            return vc;
         }
 
         /// <summary>
-        /// Stops the system: every connection is lost.
+        /// Stops the system: every connection is lost until the system is started again.
         /// </summary>
         internal void Stop()
         {
             lock (_running)
             {
                 _running.Remove(SystemId);
+                _lost[SystemId] = Connections;
             }
             foreach (RobControllerConnection conn in Connections)
             {

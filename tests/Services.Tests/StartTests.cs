@@ -97,6 +97,20 @@ namespace Services.Tests
         }
 
         [Fact]
+        public async Task StartAfterAShutdownReconnectsTheConnectionToTheStartedSystem()
+        {
+            RobControllerConnection connection = Connection;
+            await VcManager.ShutdownController(Ctrl);
+            Assert.False(connection.IsConnected);
+
+            await StationHost.StartController(Ctrl);
+            Assert.True(connection.IsConnected);
+            Assert.Same(VirtualController.Find(Ctrl.SystemId), connection.Controller);
+            Assert.Equal(SystemState.Up, Ctrl.SystemState);
+            Assert.Equal(ControllerMappingState.Mapped, Ctrl.MappingState);
+        }
+
+        [Fact]
         public async Task AddingAndRemovingAControllerRegistersAndShutsItDown()
         {
             RsIrc5Controller added = null, removed = null;

@@ -323,6 +323,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Stations
         internal void RemoveController(RsIrc5Controller ctrl)
         {
             lock (_controllers) { _controllers.Remove(ctrl); }
+            SimulationConfigurations.ForEach(c => c.SimulatedObjects.Remove(ctrl));
         }
 
         public void ResetDirtyFlag()

@@ -136,6 +136,7 @@ namespace Services.Tests
                 Assert.Null(VirtualController.Find(systemId));
                 Assert.Equal(SystemState.Error, Ctrl.SystemState);
                 Assert.Null(VcManager.GetConfigData(Ctrl));
+                Assert.Equal(0, await Simulator.Run(Simulator.Resolution));
             }
             finally
             {

@@ -42,12 +42,17 @@ namespace DRAVEVIO.Robotics.RobotStudio
     }
 
     /// <summary>
-    /// An object of a project, with its parent.
+    /// An object of a project, with its parent. It reads as its name.
     /// </summary>
     public class ProjectObject
     {
         public string Name { get; set; }
         public ProjectObject Parent { get; set; }
+
+        public override string ToString()
+        {
+            return Name;
+        }
     }
 
     /// <summary>

@@ -1160,9 +1160,9 @@ namespace RobotStudio.Services.Controller
                 if (cfg.MechUnits.TryGetValue(mechUnitName, out cfgMechUnit))
                 {
                     deact = cfgMechUnit.DeactAllowed;
-                    // A non-robot unit activated at startup is created in StandBy mode, while
-                    // robots always stay On.
-                    if (cfgMechUnit.ActivatedAtStartup && (mutype != RobMechUnitType.Robot))
+                    // A non-robot unit that is not activated at startup is created in StandBy
+                    // mode, while robots always stay On.
+                    if (!cfgMechUnit.ActivatedAtStartup && (mutype != RobMechUnitType.Robot))
                     {
                         actMode = MechanicalUnitActivationMode.StandBy;
                     }

@@ -74,6 +74,7 @@ namespace Services.Tests
         public async Task ActivationIsRefusedForSharedDrivesAndAxesAndTheModeReachesTheController()
         {
             RsMechanicalUnit stn1 = Unit("STN_1"), stn2 = Unit("STN_2"), stn3 = Unit("STN_3");
+            Assert.Equal(MechanicalUnitActivationMode.StandBy, stn1.ActivationMode);
             stn1.ActivationMode = MechanicalUnitActivationMode.Active;
             stn2.ActivationMode = stn3.ActivationMode = MechanicalUnitActivationMode.Deactivated;
             Assert.False(Service.IsActivationAllowed(stn1));

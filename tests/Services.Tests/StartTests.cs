@@ -30,6 +30,7 @@ namespace Services.Tests
             RsMechanicalUnit robot = Ctrl.MechanicalUnits["ROB_1"];
             Assert.Equal(MechanicalUnitType.Robot, robot.MechanicalUnitType);
             Assert.Equal(6, robot.NumberOfJoints);
+            Assert.Equal(MechanicalUnitActivationMode.On, robot.ActivationMode);
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, robot.GetLogicalAxis());
             Assert.Equal("T_ROB1", Ctrl.GetInternalParentOfType<IRC5ControllerRoot>().MechUnitToTask[robot].Name);
             Assert.Equal(0.5, robot.BaseFrame.Matrix.Translation.x, 9);

@@ -816,8 +816,8 @@ namespace RobotStudio.Services.Controller
                 {
                     // Integrated unit logical axes start at 7, so logical axis 7 maps to external
                     // axis a.
-                    actualIntegratedUnitJointValues[logAxis[i] - 7]
-                        = jointValues[flexdropJointIndex[i]] / (jt_rapidData[i] == JointType.Revolute ? 1 : 1000);
+                    actualIntegratedUnitJointValues[logAxis[j] - 7]
+                        = jointValues[flexdropJointIndex[j]] / (jt_rapidData[flexdropJointIndex[j]] == JointType.Revolute ? 1 : 1000);
                 }
             }
 
@@ -1658,7 +1658,7 @@ namespace RobotStudio.Services.Controller
                 RestartNeeded = false,
                 IgnoreLibraryCheck = true
             };
-            MapController(mapArgs);
+            MapController?.Invoke(mapArgs);
 
             return result;
         }

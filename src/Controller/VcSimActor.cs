@@ -97,7 +97,7 @@ namespace RobotStudio.Services.Controller
                     // A fresh completion source is created before Run, so an end-of-slice signal
                     // raised by this run completes this source rather than the previous one.
                     _endOfSliceTask = new TaskCompletionSource<object>();
-                    Connection.VirtualTime.Run().Wait();
+                    await Connection.VirtualTime.Run();
                 }
                 else
                 {

@@ -145,6 +145,7 @@ namespace RobotStudio.Services.Controller
 
         public void Dispose()
         {
+            _controller.SystemStateChanged -= ctrl_SystemStateChanged;
             if (Connection != null && _subscriptions != null)
             {
                 Connection.TryUnsubscribe(_subscriptions);

@@ -555,15 +555,12 @@ namespace RobotStudio.Services.Controller
 
             List<DataRecorderSignal> signals = new List<DataRecorderSignal>();
 
-            foreach (RobViCSignal sig in cfg.GetAnalogDigitalSignals())
+            // Group signals are listed once, as numbers, by the loop below.
+            foreach (RobViCSignal sig in cfg.GetAnalogDigitalSignals().Where(s => s.Type != RobotStudio.Services.RobApi.RobIOSignalType.Group))
             {
                 try
                 {
-                    // Group signals are listed here as logical and again below as numbers, both
-                    // with the same id. The later one takes over the id in _signals when
-                    // subscribed.
-                    SignalDataType dataType = sig.Type == RobotStudio.Services.RobApi.RobIOSignalType.Digital ||
-                                              sig.Type == RobotStudio.Services.RobApi.RobIOSignalType.Group 
+                    SignalDataType dataType = sig.Type == RobotStudio.Services.RobApi.RobIOSignalType.Digital
                                               ? SignalDataType.LogicalBool 
                                               : SignalDataType.Number;
 

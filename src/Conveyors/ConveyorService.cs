@@ -192,8 +192,8 @@ namespace RobotStudio.Services.Conveyors
             if (!string.Equals(cnvConnection.DeviceName, eioUnit))
                 return false;
 
-            // MaxDist and MinDist are converted with the current culture, unlike the EIO values,
-            // and then from millimetres to metres: "2000" becomes 2.0.
+            // MaxDist and MinDist are read as whole millimetres (no text is parsed here) and
+            // converted to metres: 2000 becomes 2.0.
             if (Math.Abs(cnvConnection.MaximumDistance - (Convert.ToDouble(cfgCnv.MaxDist) / 1000d)) > 1e-6)
                 return false;
 
@@ -614,8 +614,7 @@ namespace RobotStudio.Services.Conveyors
                     cnvConnection.SyncSeparation = Convert.ToDouble(command.Value, CultureInfo.InvariantCulture) / 1000d;
             }
 
-            // These are converted with the current culture, as in IsSetupUpdated, from millimetres
-            // to metres.
+            // These are whole millimetres, as in IsSetupUpdated, converted to metres.
             cnvConnection.MaximumDistance = Convert.ToDouble(cfgCnv.MaxDist) / 1000d;
             cnvConnection.MinimumDistance = Convert.ToDouble(cfgCnv.MinDist) / 1000d;
 
